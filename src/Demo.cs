@@ -266,7 +266,7 @@ public static class KhDemo
             => app.Kaydet("hizmet_fiyat", new Kayit
             {
                 ["hizmet_id"] = h, ["cari_id"] = cari, ["birim"] = birim, ["ral_grubu"] = rg,
-                ["min_miktar"] = min, ["birim_fiyat"] = fiyat, ["gecerlilik_bas"] = yilBasi
+                ["min_miktar"] = min, ["birim_fiyat"] = fiyat, ["gecerlilik_baslangic"] = yilBasi
             }, null, null, S);
         Fiyat(hTozBeton, "m2", 95m);
         Fiyat(hTozBeton, "m2", 88m, 100);
@@ -287,7 +287,7 @@ public static class KhDemo
         app.Kaydet("hizmet_fiyat", new Kayit
         {
             ["hizmet_id"] = hGalvaniz, ["cari_id"] = ges, ["birim"] = "kg", ["ral_grubu"] = "hepsi", ["min_miktar"] = 0,
-            ["birim_fiyat"] = 28, ["gecerlilik_bas"] = Tarih(-180), ["gecerlilik_bit"] = Tarih(20),
+            ["birim_fiyat"] = 28, ["gecerlilik_baslangic"] = Tarih(-180), ["gecerlilik_bitis"] = Tarih(20),
             ["aciklama"] = "GES projesi sözleşme fiyatı"
         }, null, null, S);
 

@@ -114,7 +114,7 @@ public static class HatTerminaliSayfasi
         // Başlat yalnızca planlanmış partide ve yazma izniyle görünür.
         bilgi.Children.Add(KhArayuz.Satir(
             durum == "planlandi" & duzenleyebilir ? Ui.Buton("Başlat", "basari", "ileri", () => Baslat(app, parti!, () => Git(pid2))) : null,
-            Ui.Buton("Sorun bildir", "tehlike", "uyari", () => Gezgin.YeniKayit("uygunsuzluk", new { parti_id = pid2, kaynak = "islem" })),
+            Ui.Buton("Sorun bildir", "tehlike", "uyari", () => Gezgin.YeniKayit("uygunsuzluk", new { parti_id = pid2, asama = "islem" })),
             Ui.Buton("Parti föyü", "hayalet", "yazdir", () => Gezgin.Yazdir("parti", pid2, "parti-foyu")),
             Ui.Buton("Tüm partiler", "hayalet", "geri", () => Git(null))));
         ust.Children.Add(Ui.Kart(bilgi, baslik: hat.Metin("ad")));

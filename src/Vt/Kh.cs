@@ -225,7 +225,7 @@ public static partial class Kh
     public static readonly string[] StokCikis = ["tuketim_parti", "tuketim_diger", "emanet_iade", "fire", "tedarikci_iade"];
 
     /// <summary>İşlem türüne göre uygunluk beyanı metni (Türkçe, İngilizce).</summary>
-    public static readonly IReadOnlyDictionary<string, (string, string)> Beyan = new Dictionary<string, (string, string)>
+    public static readonly IReadOnlyDictionary<string, (string Tr, string En)> Beyan = new Dictionary<string, (string Tr, string En)>
     {
         ["toz_boya"] = ("Aşağıda belirtilen parçalara elektrostatik toz boya uygulanmış, kaplama kalınlığı manyetik / girdap akımı yöntemiyle (TS EN ISO 2360 / 2178) ölçülmüş ve sipariş şartlarına uygun bulunmuştur.",
                         "The parts listed below have been electrostatically powder coated; coating thickness was measured by magnetic / eddy current method (EN ISO 2360 / 2178) and found to comply with the order requirements."),

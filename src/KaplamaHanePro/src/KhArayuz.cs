@@ -226,9 +226,9 @@ public static object PartiDetay(Kayit k, Uygulama app)
 				Ui.Buton("Hat terminali", "ikincil", "pano",
 					() => Gezgin.Sayfa("hat-terminali", new { ekipman = k.Tam("ekipman_id"), parti })),
 				Ui.Buton("Ölçüm gir", "ikincil", "olcu",
-					() => Gezgin.YeniKayit("olcum", new { parti })),
+					() => Gezgin.YeniKayit("olcum", new { parti_id = parti })),
 				Ui.Buton("Uygunsuzluk bildir", "hayalet", "uyari",
-					() => Gezgin.YeniKayit("uygunsuzluk", new { parti, varlik = "islem" }))));
+					() => Gezgin.YeniKayit("uygunsuzluk", new { parti_id = parti, asama = "islem" }))));
 			govde.Children.Add(Ui.Ipucu("Ölçüm durumu: " + olcumAd));
 			return Bolum("Parti özeti", govde);
 		}

@@ -169,8 +169,6 @@ public static partial class Kh
         _ => 0m,
     };
 
-    public readonly record struct FiyatSonucu(decimal Fiyat, string Kaynak, bool Hepsi, decimal Kademe);
-
     /// <summary>Müşteri fiyat listesi → genel liste → parça kartı özel fiyatı. Eşleşme: kalemin RAL grubuna uyan satır > "hepsi"; sonra en yüksek uygun kademe.</summary>
     public static FiyatSonucu FiyatBul(Uygulama app, long cariId, long hizmetId, string birim, string ralGrubu, decimal miktar, string tarih, Kayit parca = null)
     {
@@ -209,12 +207,6 @@ public static partial class Kh
         if (parca != null && parca.Ondalik("ozel_birim_fiyat") > 0 && parca.Metin("ozel_fiyat_birimi") == birim)
             return new FiyatSonucu(parca.Ondalik("ozel_birim_fiyat"), "Parça kartı fiyatı", false, 0);
         return new FiyatSonucu(0, "Fiyat bulunamadı", false, 0);
-    }
-
-    sealed class KalemAra
-    {
-        public Kayit S; public Kayit Hizmet, Parca;
-        public long Adet; public decimal Kg, M2, Metre, Miktar; public string Birim; public List<string> Uyarilar; public bool Onay;
     }
 
     /// <summary>

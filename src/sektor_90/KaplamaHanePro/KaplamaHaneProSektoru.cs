@@ -183,8 +183,8 @@ public sealed class KaplamaHaneProSektoru : ArayuzSektoru
         }, "sira ASC", 1).FirstOrDefault() is { } parti)
             yield return new EkranSenaryosu("sayfa-hat-terminali-parti", "s:hat-terminali", new
             {
-                ekipmanId = parti.Tam("ekipman_id"),
-                partiId = parti.Id,
+                hat = parti.Tam("ekipman_id"),
+                parti = parti.Id,
             });
         if (app.Listele("parti", new Kosul
         {
@@ -194,8 +194,8 @@ public sealed class KaplamaHaneProSektoru : ArayuzSektoru
         }, "sira ASC", 1).FirstOrDefault() is { } tozParti)
             yield return new EkranSenaryosu("sayfa-hat-terminali-toz", "s:hat-terminali", new
             {
-                ekipmanId = tozParti.Tam("ekipman_id"),
-                partiId = tozParti.Id,
+                hat = tozParti.Tam("ekipman_id"),
+                parti = tozParti.Id,
             });
 
         // Parti planı: ilk galvaniz kazanı
@@ -203,7 +203,7 @@ public sealed class KaplamaHaneProSektoru : ArayuzSektoru
                 .FirstOrDefault() is { } kazan)
             yield return new EkranSenaryosu("sayfa-parti-plani-kazan", "s:parti-plani", new
             {
-                ekipmanId = kazan.Id,
+                hat = kazan.Id,
             });
 
         // Doğrulama sayfası: onaylı ilk sertifikanın numarası ve kodu
@@ -220,8 +220,8 @@ public sealed class KaplamaHaneProSektoru : ArayuzSektoru
                 .FirstOrDefault() is { } sevk)
             yield return new EkranSenaryosu("sayfa-teslim-e-irsaliye", "s:teslim", new
             {
-                belge = "sevk",
-                kayitId = sevk.Id,
+                v = "sevk",
+                id = sevk.Id,
             });
 
         // Mutabakat önizlemesi: en çok mal kabul kalemi olan müşteri, son 60 gün
@@ -230,9 +230,9 @@ public sealed class KaplamaHaneProSektoru : ArayuzSektoru
         if (cariId != 0)
             yield return new EkranSenaryosu("rapor-mutabakat-musteri", "r:mutabakat", new
             {
-                cariId,
+                cari = cariId,
                 bas = Tr.TarihEkle(Tr.Bugun(), -60),
-                son = Tr.Bugun(),
+                bit = Tr.Bugun(),
             });
     }
 }

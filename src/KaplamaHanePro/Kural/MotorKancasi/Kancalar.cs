@@ -2,7 +2,7 @@ namespace KaplamaHanePro;
 
 using System;
 using System.Linq;
-using ALMERO.Veri;
+using CY.Veri;
 
 /// <summary>Veri motorunun iş olaylarına bağlanan kancalar ve kaplama hanesine özel iş kuralları.</summary>
 public static partial class Kh {
@@ -100,7 +100,7 @@ public static partial class Kh {
             if (faturalik > 0 && fiyat > 0)
                 fkalem.Add(new Kayit {
                     ["sevk_kalem_id"] = s.Id,
-                    ["aciklama"] = ALMERO.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · {s.Metin("aciklama")}", 250),
+                    ["aciklama"] = CY.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · {s.Metin("aciklama")}", 250),
                     ["miktar"] = faturalik, ["birim"] = s.Bos("fiyat_birimi") ? "kg" : s.Metin("fiyat_birimi"), ["birim_fiyat"] = fiyat
                 });
             else mal = 0;
@@ -109,7 +109,7 @@ public static partial class Kh {
             if (System.Math.Abs(ekBedel) >= 0.01m)
                 fkalem.Add(new Kayit {
                     ["sevk_kalem_id"] = s.Id,
-                    ["aciklama"] = ALMERO.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · ek bedeller (maskeleme / minimum iş bedeli / ek tutar)", 250),
+                    ["aciklama"] = CY.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · ek bedeller (maskeleme / minimum iş bedeli / ek tutar)", 250),
                     ["miktar"] = 1, ["birim"] = "adet", ["birim_fiyat"] = ekBedel
                 });
         }
@@ -153,7 +153,7 @@ public static partial class Kh {
                 ("motat_belge_no", "MoTAT belge no"),
             }) if (a.Bos(alan)) eksik.Add(ad);
             if (eksik.Count > 0)
-                throw new ALMERO.Veri.Hata($"Tehlikeli atık teslim edilirken şunlar zorunludur: {string.Join(", ", eksik)}.");
+                throw new CY.Veri.Hata($"Tehlikeli atık teslim edilirken şunlar zorunludur: {string.Join(", ", eksik)}.");
         }
         return a;
     }
@@ -276,21 +276,21 @@ public static partial class Kh {
     /// için zorunlu alanlar; açtığı atık teslim edilmişse banyo değişimi geri alınamaz.</summary>
     public static Kayit BanyoOnce(Kayit b, Kayit eski, Uygulama app) {
         var deger = b.Ondalik("deger");
-        decimal? alt = ALMERO.Veri.Cevir.NullVeyaBos(b["alt_limit"]) ? null : b.Ondalik("alt_limit");
-        decimal? ust = ALMERO.Veri.Cevir.NullVeyaBos(b["ust_limit"]) ? null : b.Ondalik("ust_limit");
+        decimal? alt = CY.Veri.Cevir.NullVeyaBos(b["alt_limit"]) ? null : b.Ondalik("alt_limit");
+        decimal? ust = CY.Veri.Cevir.NullVeyaBos(b["ust_limit"]) ? null : b.Ondalik("ust_limit");
         if (alt is not null && ust is not null && alt > ust) throw new DogrulamaHatasi("ust_limit", "Üst limit alt limitten küçük olamaz.");
         b["limit_disi"] = (alt != null && deger < alt) || (ust != null && deger > ust) ? 1L : 0L;
         var islem = b.Metin("islem");
         if (islem == "takviye" && (b.Bos("takviye_malzeme_id") || b.Ondalik("takviye_miktar") <= 0))
-            throw new ALMERO.Veri.Hata("Kimyasal takviyesinde takviye kimyasalını ve miktarını girin.");
+            throw new CY.Veri.Hata("Kimyasal takviyesinde takviye kimyasalını ve miktarını girin.");
         if (islem == "banyo_degisimi") {
             if (b.Bos("atik_kodu") || b.Ondalik("atik_miktar_kg") <= 0)
-                throw new ALMERO.Veri.Hata("Banyo değişiminde oluşan atığın kodunu ve miktarını girin (tehlikeli atık defterine kaydedilir).");
+                throw new CY.Veri.Hata("Banyo değişiminde oluşan atığın kodunu ve miktarını girin (tehlikeli atık defterine kaydedilir).");
         }
         if (eski is not null && !eski.Bos("atik_id") && islem != "banyo_degisimi") {
             var bagli = app.Bul("atik", eski.Tam("atik_id"));
             if (bagli is not null && bagli.Metin("durum") != "depoda")
-                throw new ALMERO.Veri.Hata("Bu analizden açılan atık kaydı teslim edilmiş; banyo değişimi geri alınamaz.");
+                throw new CY.Veri.Hata("Bu analizden açılan atık kaydı teslim edilmiş; banyo değişimi geri alınamaz.");
         }
         return b;
     }

@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace KaplamaHanePro;
 
@@ -75,7 +75,7 @@ public static class TeslimSayfasi
                     KayitIslemleri.Duyur("kabul", 0);
                     b.Yenile();
                 })) : null,
-                Ui.Buton("Mutabakat", "hayalet", "terazi", () => Gezgin.Rapor("mutabakat", new { CariId = cariId })));
+                Ui.Buton("Mutabakat", "hayalet", "terazi", () => Gezgin.Rapor("mutabakat", new { cari = cariId })));
 
             var plaka = Ui.Metin("Plaka"); var teslimAlan = Ui.Metin("Teslim alan"); var sofor = Ui.Metin("Şoför");
             var kantar = Ui.Sayi("Çıkış kantarı (kg)", birim: "kg");

@@ -7,12 +7,12 @@ namespace KaplamaHanePro;
 
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 using static KaplamaHanePro.Kh;
 
-using static ALMERO.Veri.Tr;
+using static CY.Veri.Tr;
 
 public static class MutabakatRaporu
 {

@@ -1,0 +1,107 @@
+// Stand-in for the missing CY framework: navigation, printing, the record form and outside links.
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using CY.Belge;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+/// <summary>Sayfaların çağırdığı gezinme: kayıt, sayfa ve rapor açar, belge basar, kayıt formu gösterir.
+/// Host açık uygulamayı ve ana pencereyi burada tutar.</summary>
+public static class Gezgin
+{
+    internal static Uygulama? App { get; set; }
+    internal static AnaPencere? Pencere { get; set; }
+
+    static Uygulama Uyg => App ?? throw new InvalidOperationException("Açık veri dosyası yok.");
+    static AnaPencere Ana => Pencere ?? throw new InvalidOperationException("Ana pencere açılmadı.");
+
+    public static void Ac(string varlik, long id) => Ana.KayitAc(varlik, id);
+
+    public static void Sayfa(string ad, object? parametreler = null) => Ana.SayfaAc("s", ad, parametreler);
+
+    public static void Rapor(string ad, object? parametreler = null) => Ana.SayfaAc("r", ad, parametreler);
+
+    /// <summary>Belgeyi PDF olarak üretir, kaydeder ve açar; belge verilemiyorsa nedeni bildirim olur.</summary>
+    public static void Yazdir(string varlik, long id, string belge)
+    {
+        var app = Uyg;
+        try
+        {
+            byte[] pdf = BelgeServisi.PdfUret(app, belge, id);
+            string ad = (app.Sema.Belgeler.TryGetValue(belge, out var t) ? t.Baslik : belge) + " - " + app.GorunumAdi(varlik, id);
+            DisaAktar.Ac(DisaAktar.Kaydet(app, ad + ".pdf", pdf));
+        }
+        catch (Hata e)
+        {
+            app.Bildir("hata", e.Message);
+        }
+    }
+
+    /// <summary>Tablonun alanlarıyla kayıt formu açar (nesnenin özellikleri ön değerdir); kaydedilirse yeni kimliği döndürür.</summary>
+    public static long? YeniKayit(string varlik, object? onDegerler = null)
+        => Form(Uyg, varlik, null, SayfaBaglami.Nesneden(onDegerler).Parametreler);
+
+    internal static long? Form(Uygulama app, string varlik, long? id, IReadOnlyDictionary<string, object?> degerler)
+    {
+        var v = app.Varlik(varlik);
+        var kontroller = v.Alanlar.Where(a => !a.Hesaplanan)
+            .Select(a => Ui.AlanGirdisi(app, a, degerler.TryGetValue(a.Anahtar, out var d) ? d : null)).ToList();
+        var hata = new TextBlock { Foreground = Ui.Firca("kirmizi"), TextWrapping = TextWrapping.Wrap };
+        var pencere = new Window
+        {
+            Title = (id is null ? "Yeni kayıt: " : "Düzenle: ") + v.Baslik, Width = 760, Height = 680,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = AnaPencere.Zemin,
+        };
+        if (Application.Current?.MainWindow is { IsVisible: true } sahip) pencere.Owner = sahip;
+        long? sonuc = null;
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            var veri = new Kayit();
+            foreach (var k in kontroller) veri[k.Anahtar] = k.Deger;
+            try
+            {
+                sonuc = app.Kaydet(varlik, veri, id);
+                KayitIslemleri.Duyur(varlik, sonuc.Value);
+                pencere.DialogResult = true;
+            }
+            catch (DogrulamaHatasi e)
+            {
+                hata.Text = string.Join("\n", e.Hatalar.Select(h => Ui.Etiket(h.Key) + ": " + h.Value));
+            }
+            catch (Hata e)
+            {
+                hata.Text = e.Message;
+            }
+        });
+        kaydet.IsDefault = true;
+        var vazgec = Ui.Buton("Vazgeç", "hayalet", "geri", () => pencere.DialogResult = false);
+        vazgec.IsCancel = true;
+        var govde = Ui.Dikey(12, Ui.Form(kontroller.Select(k => ((UIElement)k.Girdi, AlanGenisligi.Normal)).ToArray()), hata, Ui.Yatay(8, kaydet, vazgec));
+        pencere.Content = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = new Border { Padding = new Thickness(20), Child = govde },
+        };
+        pencere.ShowDialog();
+        return sonuc;
+    }
+}
+
+public static class Ileti
+{
+    /// <summary>Bağlantıyı (ör. wa.me adresi) sistemin varsayılan programıyla açar.</summary>
+    public static void Baglanti(string adres)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true });
+        }
+        catch (Win32Exception e) when (Gezgin.App is { } app)
+        {
+            app.Bildir("hata", "Bağlantı açılamadı: " + e.Message);
+        }
+    }
+}
