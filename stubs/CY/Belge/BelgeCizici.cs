@@ -46,8 +46,8 @@ internal sealed class BelgeCizici
         var sayfa = bolum.PageSetup;
         sayfa.PageFormat = PageFormat.A4;
         sayfa.Orientation = belge.Yatay ? Orientation.Landscape : Orientation.Portrait;
-        sayfa.PageWidth = Unit.FromMillimeter(belge.Yatay ? 297 : 210);
-        sayfa.PageHeight = Unit.FromMillimeter(belge.Yatay ? 210 : 297);
+        sayfa.PageWidth = Unit.FromMillimeter(210); // yatayda MigraDoc kendisi çevirir
+        sayfa.PageHeight = Unit.FromMillimeter(297);
         sayfa.LeftMargin = sayfa.RightMargin = Unit.FromMillimeter(15);
         sayfa.TopMargin = Unit.FromMillimeter(14);
         sayfa.BottomMargin = Unit.FromMillimeter(18);
@@ -81,11 +81,11 @@ internal sealed class BelgeCizici
         r.Borders.Bottom.Color = Koyu;
 
         var firma = r.Cells[0].AddParagraph();
-        Yazi(firma.AddFormattedText(), belge.Firma).Bold = true;
+        firma.AddFormattedText(belge.Firma, TextFormat.Bold);
         firma.Format.Font.Size = 10;
         firma.Format.Font.Color = Gri;
         var ad = r.Cells[0].AddParagraph();
-        Yazi(ad.AddFormattedText(), belge.Baslik).Bold = true;
+        ad.AddFormattedText(belge.Baslik, TextFormat.Bold);
         ad.Format.Font.Size = 16;
         ad.Format.SpaceBefore = 2;
 
@@ -94,7 +94,7 @@ internal sealed class BelgeCizici
         if (!string.IsNullOrEmpty(belge.AltBaslik))
         {
             var alt = r.Cells[1].AddParagraph();
-            Yazi(alt.AddFormattedText(), BelgeBicim.Kacis(belge.AltBaslik)).Bold = true;
+            alt.AddFormattedText(belge.AltBaslik, TextFormat.Bold);
             alt.Format.Font.Size = 11;
         }
         var tarih = r.Cells[1].AddParagraph("Tarih: " + belge.Tarih.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture));
@@ -246,7 +246,7 @@ internal sealed class BelgeCizici
         p.Format.SpaceAfter = 3;
         p.Format.Borders.Bottom.Width = 0.5;
         p.Format.Borders.Bottom.Color = Cizgi;
-        Yazi(p.AddFormattedText(), k.Baslik).Bold = true;
+        p.AddFormattedText(k.Baslik, TextFormat.Bold);
         Yaz(hedef, k.Icerik.Bloklar, genislik, hucre: true);
     }
 
@@ -256,7 +256,7 @@ internal sealed class BelgeCizici
         hucre.Shading.Color = Zemin;
         var p = hucre.AddParagraph();
         p.Format.Font.Size = BaslikBoyut;
-        Yazi(p.AddFormattedText(), baslik).Bold = true;
+        p.AddFormattedText(baslik, TextFormat.Bold);
     }
 
     static void Cerceve(Cell hucre)
@@ -273,7 +273,7 @@ internal sealed class BelgeCizici
     {
         if (t.Satirlar.Count == 0) return;
         double sinir = genislik * 0.42;
-        double enUzun = t.Satirlar.Select(s => Olc(s.Ad, GovdeBoyut - 0.5, false)).Where(x => x <= sinir).DefaultIfEmpty(0).Max();
+        double enUzun = t.Satirlar.Select(s => Olc(BelgeBicim.Kacis(s.Ad), GovdeBoyut - 0.5, false)).Where(x => x <= sinir).DefaultIfEmpty(0).Max();
         double sekme = Math.Min(sinir, enUzun + 8);
         foreach (var (ad, deger) in t.Satirlar)
         {
@@ -283,21 +283,21 @@ internal sealed class BelgeCizici
             p.Format.SpaceAfter = 2;
             p.Format.TabStops.ClearAll();
             p.Format.TabStops.AddTabStop(Unit.FromPoint(sekme));
-            var a = Yazi(p.AddFormattedText(), ad);
+            var a = p.AddFormattedText(ad);
             a.Color = Gri;
             a.Size = GovdeBoyut - 0.5;
-            if (Olc(ad, GovdeBoyut - 0.5, false) > sinir) p.AddLineBreak();
+            if (Olc(BelgeBicim.Kacis(ad), GovdeBoyut - 0.5, false) > sinir) p.AddLineBreak();
             else p.AddTab();
             if (string.IsNullOrWhiteSpace(deger) && deger is { Length: > 0 })
             {
                 // Elle doldurulacak alan: sağ kenara kadar noktalı çizgi.
-                p.Format.TabStops.AddTabStop(Unit.FromPoint(genislik), TabAlignment.Right, TabLeader.Dots);
+                p.Format.TabStops.AddTabStop(Unit.FromPoint(genislik - 2), TabAlignment.Right, TabLeader.Dots);
                 p.AddTab();
                 p.Format.LineSpacingRule = LineSpacingRule.AtLeast;
                 p.Format.LineSpacing = 14;
             }
             else
-                Yazi(p.AddFormattedText(), deger ?? string.Empty);
+                Yazi(p.AddFormattedText(), (deger ?? string.Empty).Trim());
         }
     }
 
@@ -322,7 +322,7 @@ internal sealed class BelgeCizici
         {
             var p = bas.Cells[i].AddParagraph();
             p.Format.Font.Size = BaslikBoyut;
-            Yazi(p.AddFormattedText(), tb.Basliklar[i]).Bold = true;
+            p.AddFormattedText(tb.Basliklar[i], TextFormat.Bold);
         }
 
         foreach (var satir in tb.Satirlar)
@@ -371,7 +371,7 @@ internal sealed class BelgeCizici
                         az[i] = Math.Max(az[i], Olc(kelime, boyut, kalin || p.Kalin));
             }
         }
-        for (int i = 0; i < n; i++) Hesapla(i, tb.Basliklar[i], BaslikBoyut, true);
+        for (int i = 0; i < n; i++) Hesapla(i, BelgeBicim.Kacis(tb.Basliklar[i]), BaslikBoyut, true);
         foreach (var satir in tb.Satirlar.Append(tb.Toplam ?? []))
             for (int i = 0; i < n && i < satir.Count; i++) Hesapla(i, satir[i], TabloBoyut, false);
         for (int i = 0; i < n; i++)
@@ -410,7 +410,7 @@ internal sealed class BelgeCizici
             var imza = i.Imzalar[k];
             ad.Cells[2 * k].Borders.Top.Width = 0.8;
             ad.Cells[2 * k].Borders.Top.Color = Koyu;
-            Yazi(ad.Cells[2 * k].AddParagraph().AddFormattedText(), imza.Baslik).Bold = true;
+            ad.Cells[2 * k].AddParagraph().AddFormattedText(imza.Baslik, TextFormat.Bold);
             if (string.IsNullOrEmpty(imza.Alt)) continue;
             var p = alt.Cells[2 * k].AddParagraph();
             p.Format.Font.Size = NotBoyut;
@@ -497,10 +497,12 @@ internal sealed class BelgeCizici
 
     // ---------- yardımcılar ----------
 
+    /// <summary>Sütun ekler. MigraDoc tabloyu ilk sütunun iç boşluğu kadar sola taşırdı; tablo kenarı sayfa kenarına hizalanır.</summary>
     static Column Sutun(Table t, double genislik, double icBosluk)
     {
         var c = t.AddColumn(Unit.FromPoint(genislik));
         c.LeftPadding = c.RightPadding = Unit.FromPoint(icBosluk);
+        if (t.Columns.Count == 1) t.Rows.LeftIndent = Unit.FromPoint(icBosluk);
         return c;
     }
 

@@ -31,8 +31,9 @@ public sealed class Imza
 }
 
 /// <summary>
-/// Bir kutunun ya da sütunun içine yazılabilen bloklar. Metinlerde <c>**kalın**</c> ve <c>\n</c> (satır sonu)
-/// işaretlenir; kullanıcı metni <see cref="BelgeBicim.Kacis"/> ile olduğu gibi kalır.
+/// Bir kutunun ya da sütunun içine yazılabilen bloklar. İçerik metinlerinde (paragraf, not, tanım değeri, kutu
+/// satırı, tablo hücresi) <c>**kalın**</c> ve <c>\n</c> (satır sonu) işaretlenir; kullanıcı metni
+/// <see cref="BelgeBicim.Kacis"/> ile olduğu gibi kalır. Başlıklar (kutu, tablo sütunu, tanım adı, imza) düz metindir.
 /// </summary>
 public class BelgeIcerigi
 {
