@@ -381,6 +381,7 @@ CREATE TABLE IF NOT EXISTS sevk_kalem (
 );
 
 -- ara_toplam = Σ fatura_kalem.tutar (tetikleyicilerle güncel tutulur); diğer toplamlar hesaplanan sütun.
+-- round() REAL'de 86028,275'i (ikilikte 86028,27499…) aşağı yuvarlar; (1 + 1e-13) çarpanı yarımı Kh.Yuvarla gibi sıfırdan uzağa yuvarlatır.
 -- Oranlar yüzde: kdv_orani 20 = %20, iskonto_yuzde 3 = %3, tevkifat_orani 50 = KDV'nin %50'si (5/10).
 CREATE TABLE IF NOT EXISTS fatura (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -400,13 +401,13 @@ CREATE TABLE IF NOT EXISTS fatura (
     kalan REAL,
     ara_toplam REAL DEFAULT 0,
     iskonto_tutari REAL GENERATED ALWAYS AS (
-        round(COALESCE(ara_toplam, 0) * COALESCE(iskonto_yuzde, 0) / 100, 2)) VIRTUAL,
+        round(COALESCE(ara_toplam, 0) * COALESCE(iskonto_yuzde, 0) / 100 * (1 + 1e-13), 2)) VIRTUAL,
     matrah REAL GENERATED ALWAYS AS (
         round(COALESCE(ara_toplam, 0) - iskonto_tutari, 2)) VIRTUAL,
     kdv_tutari REAL GENERATED ALWAYS AS (
-        round(matrah * COALESCE(kdv_orani, 0) / 100, 2)) VIRTUAL,
+        round(matrah * COALESCE(kdv_orani, 0) / 100 * (1 + 1e-13), 2)) VIRTUAL,
     tevkifat_tutari REAL GENERATED ALWAYS AS (
-        round(kdv_tutari * COALESCE(tevkifat_orani, 0) / 100, 2)) VIRTUAL,
+        round(kdv_tutari * COALESCE(tevkifat_orani, 0) / 100 * (1 + 1e-13), 2)) VIRTUAL,
     genel_toplam REAL GENERATED ALWAYS AS (
         round(matrah + kdv_tutari - tevkifat_tutari, 2)) VIRTUAL
 );
@@ -419,7 +420,7 @@ CREATE TABLE IF NOT EXISTS fatura_kalem (
     miktar REAL,
     birim TEXT,
     birim_fiyat REAL,
-    tutar REAL GENERATED ALWAYS AS (round(COALESCE(miktar, 0) * COALESCE(birim_fiyat, 0), 2)) VIRTUAL
+    tutar REAL GENERATED ALWAYS AS (round(COALESCE(miktar, 0) * COALESCE(birim_fiyat, 0) * (1 + 1e-13), 2)) VIRTUAL
 );
 
 CREATE TABLE IF NOT EXISTS tahsilat (

@@ -265,7 +265,7 @@ namespace KaplamaHanePro
                         if (!Yonetici(app))
                             throw new Hata("Risk limiti aşılıyor: " + Tr.ParaBicim(yeniBakiye, "₺") + " / "
                                 + Tr.ParaBicim(limit, "₺") + ". Bu sevki yönetici onaylamalı (yönetici hesabıyla kaydedin).");
-                        s["risk_onayi"] = KullaniciId(app);
+                        s["risk_onayi"] = KullaniciId(app) ?? -1;
                         app.Bildir("uyari", "Risk limiti aşıldı (" + Tr.ParaBicim(yeniBakiye, "₺") + " / " + Tr.ParaBicim(limit, "₺")
                             + "); sevk yönetici onayıyla kaydedildi.");
                     }
