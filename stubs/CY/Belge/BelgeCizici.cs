@@ -141,7 +141,7 @@ internal sealed class BelgeCizici
                 case KutuBlogu k when hucre: IcKutu(hedef, k, genislik); break;
                 case KutuBlogu k: KutuTablosu(hedef, [(k.Baslik, k.Icerik.Bloklar)], genislik); break;
                 case KutularBlogu k:
-                    KutuTablosu(hedef, k.Kutular.Select(x => (x.Baslik, (IReadOnlyList<Blok>)x.Satirlar
+                    KutuTablosu(hedef, k.Kutular.Select(x => ((string, IReadOnlyList<Blok>)?)(x.Baslik, x.Satirlar
                         .Select(s => (Blok)new ParagrafBlogu(s, (int)GovdeBoyut, Hiza.Sol, false)).ToList())).ToList(), genislik);
                     break;
                 case IkiSutunBlogu s: IkiSutun(hedef, s, genislik); break;
@@ -172,8 +172,8 @@ internal sealed class BelgeCizici
             }
     }
 
-    /// <summary>Yan yana başlıklı kutular: başlık satırı ve eşit yükseklikte gövde satırı.</summary>
-    void KutuTablosu(DocumentElements hedef, IReadOnlyList<(string Baslik, IReadOnlyList<Blok> Icerik)> kutular, double genislik)
+    /// <summary>Yan yana başlıklı kutular (boş olan yer kalır): başlık satırı ve eşit yükseklikte gövde satırı.</summary>
+    void KutuTablosu(DocumentElements hedef, IReadOnlyList<(string Baslik, IReadOnlyList<Blok> Icerik)?> kutular, double genislik)
     {
         int n = kutular.Count;
         if (n == 0) return;
@@ -191,48 +191,32 @@ internal sealed class BelgeCizici
         govde.TopPadding = govde.BottomPadding = 4;
         for (int i = 0; i < n; i++)
         {
-            KutuBasligi(bas.Cells[2 * i], kutular[i].Baslik);
+            if (kutular[i] is not { } k) continue;
+            KutuBasligi(bas.Cells[2 * i], k.Baslik);
             Cerceve(govde.Cells[2 * i]);
-            Yaz(govde.Cells[2 * i].Elements, kutular[i].Icerik, w - 2 * KutuIcBosluk, hucre: true);
+            Yaz(govde.Cells[2 * i].Elements, k.Icerik, w - 2 * KutuIcBosluk, hucre: true);
         }
         Aralik(hedef, 8);
     }
 
     void IkiSutun(DocumentElements hedef, IkiSutunBlogu s, double genislik)
     {
-        double w = (genislik - Ara) / 2;
         var kutular = new[] { TekKutu(s.Sol), TekKutu(s.Sag) };
         if (kutular[0] != null && (kutular[1] != null || s.Sag.Bloklar.Count == 0)
             || kutular[1] != null && s.Sol.Bloklar.Count == 0)
         {
             // Yan yana iki kutu (biri boş olabilir): başlıklar ve gövdeler aynı satırda.
-            var t = hedef.AddTable();
-            Sutun(t, w, KutuIcBosluk);
-            Sutun(t, Ara, 0);
-            Sutun(t, w, KutuIcBosluk);
-            var bas = t.AddRow();
-            var govde = t.AddRow();
-            bas.KeepWith = 1;
-            bas.TopPadding = bas.BottomPadding = 2.5;
-            govde.TopPadding = govde.BottomPadding = 4;
-            for (int i = 0; i < 2; i++)
-            {
-                if (kutular[i] is not { } k) continue;
-                KutuBasligi(bas.Cells[2 * i], k.Baslik);
-                Cerceve(govde.Cells[2 * i]);
-                Yaz(govde.Cells[2 * i].Elements, k.Icerik.Bloklar, w - 2 * KutuIcBosluk, hucre: true);
-            }
+            KutuTablosu(hedef, kutular.Select(k => k is null ? null : ((string, IReadOnlyList<Blok>)?)(k.Baslik, k.Icerik.Bloklar)).ToList(), genislik);
+            return;
         }
-        else
-        {
-            var t = hedef.AddTable();
-            Sutun(t, w, 0);
-            Sutun(t, Ara, 0);
-            Sutun(t, w, 0);
-            var r = t.AddRow();
-            Yaz(r.Cells[0].Elements, s.Sol.Bloklar, w, hucre: true);
-            Yaz(r.Cells[2].Elements, s.Sag.Bloklar, w, hucre: true);
-        }
+        double w = (genislik - Ara) / 2;
+        var t = hedef.AddTable();
+        Sutun(t, w, 0);
+        Sutun(t, Ara, 0);
+        Sutun(t, w, 0);
+        var r = t.AddRow();
+        Yaz(r.Cells[0].Elements, s.Sol.Bloklar, w, hucre: true);
+        Yaz(r.Cells[2].Elements, s.Sag.Bloklar, w, hucre: true);
         Aralik(hedef, 8);
     }
 
