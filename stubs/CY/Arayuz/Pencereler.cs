@@ -157,6 +157,11 @@ sealed class AnaPencere : Window
         foreach (var ad in app.Davranis.Raporlar.Keys) Oge(Baslik(ad), () => SayfaAc("r", ad, null));
         Grup("Kayıtlar");
         foreach (var t in app.Varliklar.Where(t => !t.EndsWith("_kalem"))) Oge(app.Varlik(t).Baslik, () => ListeAc(t));
+        if (app.Kimlik.Yonetici)
+        {
+            Grup("Yönetim");
+            Oge("Testler", () => Git(() => Yerlestir(TestGorunumu)));
+        }
         var sol = new Border
         {
             Background = Brushes.White, BorderBrush = Ui.Cizgi, BorderThickness = new Thickness(0, 0, 1, 0), Width = 250,
@@ -326,6 +331,16 @@ sealed class AnaPencere : Window
         return sonuc is SayfaIcerigi s
             ? Baslikli(s.Baslik ?? Baslik(ad), s.Icerik, s.AltBaslik, s.Aksiyonlar)
             : Baslikli(Baslik(ad), Eleman(sonuc));
+    }
+
+    /// <summary>Kayıtlı testler: düğmeyle çalıştırılır, her testin adı, sonucu ve iletisi listelenir.</summary>
+    FrameworkElement TestGorunumu()
+    {
+        var sonuc = new ContentControl { Content = Ui.Kart(Ui.Bos("Testler henüz çalıştırılmadı.", "onay")) };
+        var calistir = Ui.Buton("Testleri çalıştır", "ana", "ileri", () => sonuc.Content = Ui.Kart(Ui.Tablo(
+            [new TabloSutunu("Test"), new TabloSutunu("Sonuç"), new TabloSutunu("İleti", false, "2*")],
+            app.TestleriCalistir().Select(t => new object?[] { t.Ad, t.Basarili ? "Geçti" : "Kaldı", t.Hata }), bos: "Kayıtlı test yok.")));
+        return Baslikli("Testler", sonuc, app.Davranis.Testler.Count + " kayıtlı test", [calistir]);
     }
 
     static bool SayiMi(Alan a) => a.Tur is "REAL" or "INTEGER" && a.Iliski is null && a.Secenekler is null;
