@@ -224,7 +224,7 @@ public static object PartiDetay(Kayit k, Uygulama app)
 			long parti = k.Id;
 			govde.Children.Add(Satir(
 				Ui.Buton("Hat terminali", "ikincil", "pano",
-					() => Gezgin.Sayfa("hat-terminali", new { ekipman = k.Tam("ekipman_id"), parti })),
+					() => Gezgin.Sayfa("hat-terminali", new { hat = k.Tam("ekipman_id"), parti })),
 				Ui.Buton("Ölçüm gir", "ikincil", "olcu",
 					() => Gezgin.YeniKayit("olcum", new { parti_id = parti })),
 				Ui.Buton("Uygunsuzluk bildir", "hayalet", "uyari",

@@ -56,14 +56,42 @@ public static class Gezgin
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = AnaPencere.Zemin,
         };
         if (Application.Current?.MainWindow is { IsVisible: true } sahip) pencere.Owner = sahip;
+        // Kalemli tabloda (ör. kabul → kabul_kalem) kalem satırları: saklı olanlar kimlikleriyle; eklenir, çıkarılır.
+        string kalemTablosu = varlik + "_kalem";
+        bool kalemli = app.Varliklar.Contains(kalemTablosu);
+        var kalemSatirlari = new List<(Border Kart, long Id, List<AlanKontrolu> Kontroller)>();
+        var kalemPaneli = new StackPanel();
+        void KalemEkle(Kayit k)
+        {
+            var ks = app.Varlik(kalemTablosu).Alanlar.Where(a => !a.Hesaplanan && a.Anahtar != varlik + "_id")
+                .Select(a => Ui.AlanGirdisi(app, a, k[a.Anahtar])).ToList();
+            Border kart = null!;
+            kart = Ui.Kart(Ui.Form(ks.Select(x => ((UIElement)x.Girdi, AlanGenisligi.Ceyrek)).ToArray()), "Kalem",
+                Ui.Buton("Çıkar", "hayalet", "geri", () =>
+                {
+                    kalemPaneli.Children.Remove(kart);
+                    kalemSatirlari.RemoveAll(s => s.Kart == kart);
+                }));
+            kart.Margin = new Thickness(0, 0, 0, 8);
+            kalemSatirlari.Add((kart, k.Id, ks));
+            kalemPaneli.Children.Add(kart);
+        }
+        if (kalemli && id is > 0) app.Kalemler(varlik, id.Value).ForEach(KalemEkle);
+
         long? sonuc = null;
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
         {
             var veri = new Kayit();
             foreach (var k in kontroller) veri[k.Anahtar] = k.Deger;
+            var kalemler = kalemli ? kalemSatirlari.Select(s =>
+            {
+                var kalem = new Kayit { ["id"] = s.Id > 0 ? s.Id : null };
+                foreach (var k in s.Kontroller) kalem[k.Anahtar] = k.Deger;
+                return kalem;
+            }).ToList() : null;
             try
             {
-                sonuc = app.Kaydet(varlik, veri, id);
+                sonuc = app.Kaydet(varlik, veri, id, kalemler);
                 KayitIslemleri.Duyur(varlik, sonuc.Value);
                 pencere.DialogResult = true;
             }
@@ -79,7 +107,10 @@ public static class Gezgin
         kaydet.IsDefault = true;
         var vazgec = Ui.Buton("Vazgeç", "hayalet", "geri", () => pencere.DialogResult = false);
         vazgec.IsCancel = true;
-        var govde = Ui.Dikey(12, Ui.Form(kontroller.Select(k => ((UIElement)k.Girdi, AlanGenisligi.Normal)).ToArray()), hata, Ui.Yatay(8, kaydet, vazgec));
+        var govde = Ui.Dikey(12, Ui.Form(kontroller.Select(k => ((UIElement)k.Girdi, AlanGenisligi.Normal)).ToArray()),
+            kalemli ? Ui.Kart(Ui.Dikey(8, kalemPaneli, Ui.Buton("Kalem ekle", "ikincil", "ekle", () => KalemEkle(new Kayit()))),
+                app.Varlik(kalemTablosu).Baslik) : null,
+            hata, Ui.Yatay(8, kaydet, vazgec));
         pencere.Content = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

@@ -108,6 +108,10 @@ CREATE TABLE IF NOT EXISTS `cy_etkinlik` (`id` INTEGER PRIMARY KEY AUTOINCREMENT
                 Varsayilanlar(tanim, kayit);
                 Numarala(varlik, kayit);
             }
+            // Varsayılanı saat tutan kolon (tarih-saat) yalnız günle yazılırsa o günün 00:00:00'ı olur.
+            foreach (var alan in tanim.Alanlar)
+                if (alan.Varsayilan?.Contains("%H") == true && kayit[alan.Anahtar] is string gun && gun.Length == 10)
+                    kayit[alan.Anahtar] = gun + " 00:00:00";
             var liste = kalemler?.ToList();
             foreach (var kanca in Davranis.KaydetOnceler.GetValueOrDefault(varlik) ?? [])
                 kayit = kanca(kayit, eski, this, liste);
@@ -130,7 +134,7 @@ CREATE TABLE IF NOT EXISTS `cy_etkinlik` (`id` INTEGER PRIMARY KEY AUTOINCREMENT
     void Varsayilanlar(Varlik tanim, Kayit kayit)
     {
         foreach (var alan in tanim.Alanlar)
-            if (alan.Varsayilan is { } ifade && !kayit.ContainsKey(alan.Anahtar))
+            if (alan.Varsayilan is { } ifade && kayit[alan.Anahtar] is null)
                 kayit[alan.Anahtar] = Db.Satir("SELECT " + ifade + " AS d")!["d"];
     }
 
@@ -160,7 +164,11 @@ CREATE TABLE IF NOT EXISTS `cy_etkinlik` (`id` INTEGER PRIMARY KEY AUTOINCREMENT
         {
             k[bag] = id;
             if (kalan.Contains(k.Id)) Db.Guncelle(tablo, k, k.Id);
-            else k["id"] = Db.Ekle(tablo, k);
+            else
+            {
+                Varsayilanlar(varliklar[tablo], k);
+                k["id"] = Db.Ekle(tablo, k);
+            }
         }
     }
 
