@@ -1,6 +1,8 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using CY.Arayuz;
 using CY.Veri;
+using MiniExcelLibs;
 using Xunit;
 
 namespace KaplamaHanePro.Tests;
@@ -77,6 +79,25 @@ public class SayfaTestleri
 
         Assert.True(HatTerminaliSayfasi.BarkodYukle(app, parti, Barkod(parti)));
         Assert.Equal(1, app.Kalemler("parti", parti.Id)[0].Tam("yuklendi"));
+    }
+
+    [Fact]
+    public void Mutabakat_Excel_dokumu_Mutabakat_sayfasinda_basliklar_ve_sayi_hucreleri_yazar()
+    {
+        using var app = DemoDosyasi.Ac();
+        var ege = app.Listele("cari", new Kosul { ["kisa_ad"] = "Ege Alüminyum" }, "id ASC", 1).Single();
+        string bas = Tr.TarihEkle(Tr.Bugun(), -365), bit = Tr.Bugun();
+        const BindingFlags Gizli = BindingFlags.NonPublic | BindingFlags.Static;
+        var veri = typeof(MutabakatRaporu).GetMethod("Hazirla", Gizli)!.Invoke(null, [app, ege.Id, bas, bit]);
+
+        typeof(MutabakatRaporu).GetMethod("Excel", Gizli)!.Invoke(null, [app, ege, bas, bit, veri]);
+
+        string yol = Path.Combine(Path.GetDirectoryName(app.Dosya)!, "Belgeler", $"mutabakat-{Tr.KisaAdYap(Kh.CariKisaAd(ege), "-")}-{bas}-{bit}.xlsx");
+        Assert.Equal(["Mutabakat"], MiniExcel.GetSheetNames(yol));
+        var satirlar = MiniExcel.Query(yol, sheetName: "Mutabakat").Cast<IDictionary<string, object>>().ToList();
+        Assert.Equal(("Kabul", "Giren kg"), (satirlar[0]["A"], satirlar[0]["E"]));
+        var kalemler = app.Db.Satirlar("SELECT kk.* FROM `kabul_kalem` kk JOIN `kabul` k ON k.`id` = kk.`kabul_id` WHERE k.`cari_id` = ? ORDER BY k.`kabul_tarihi`, kk.`sira`", ege.Id);
+        Assert.Equal(kalemler.Select(k => ((double)k.Tam("adet"), (double)k.Ondalik("kg"))), satirlar.Skip(1).Select(r => ((double)r["D"], (double)r["E"])));
     }
 
     /// <summary>Her hedefin okuduğu parametreler (HatTerminali:36-37, PartiPlani:23, SertifikaDogrula:20, Teslim:20, Mutabakat:27-29).</summary>

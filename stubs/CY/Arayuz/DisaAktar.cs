@@ -3,9 +3,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using CY.Belge;
 using CY.Veri;
+using MiniExcelLibs;
 
 namespace CY.Arayuz;
 
@@ -17,17 +17,17 @@ public static class DisaAktar
         => Ac(Kaydet(app, Uzanti(dosyaAdi, ".pdf"), belge.Pdf()));
 
     /// <summary>
-    /// Tabloyu <c>dosyaAdi.csv</c> olarak (UTF-8 BOM'lu, <c>;</c> ayraçlı, sayılar noktalı) kaydeder ve açar.
-    /// CSV'de sayfa olmadığından <paramref name="sayfaAdi"/> dosyaya yazılmaz.
+    /// Tabloyu <c>dosyaAdi.xlsx</c> olarak, adı <paramref name="sayfaAdi"/> olan tek sayfalı bir çalışma kitabına (ilk satır
+    /// başlıklar; sayılar sayı hücresi, metinler metin) kaydeder ve açar.
     /// </summary>
     public static void Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar)
     {
-        var sb = new StringBuilder();
-        sb.Append(string.Join(";", basliklar.Select(Alan))).Append("\r\n");
-        foreach (var satir in satirlar)
-            sb.Append(string.Join(";", satir.Select(d => Alan(Hucre(d))))).Append("\r\n");
-        var icerik = new UTF8Encoding(true).GetPreamble().Concat(new UTF8Encoding(false).GetBytes(sb.ToString())).ToArray();
-        Ac(Kaydet(app, Uzanti(dosyaAdi, ".csv"), icerik));
+        // Sütun anahtarları sıra numarasıdır: başlıklar da ilk satır olarak yazılır, aynı başlık iki kez geçebilir.
+        var sayfa = new[] { basliklar.Cast<object?>().ToList() }.Concat(satirlar)
+            .Select(satir => satir.Select((d, i) => (i, d)).ToDictionary(h => h.i.ToString(CultureInfo.InvariantCulture), h => h.d));
+        using var akis = new MemoryStream();
+        MiniExcel.SaveAs(akis, sayfa, printHeader: false, sheetName: sayfaAdi);
+        Ac(Kaydet(app, Uzanti(dosyaAdi, ".xlsx"), akis.ToArray()));
     }
 
     /// <summary>
@@ -71,19 +71,4 @@ public static class DisaAktar
         string temiz = new string(ad.Select(c => yasak.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
         return temiz.Length == 0 ? "belge" : temiz;
     }
-
-    static string Hucre(object? d) => d switch
-    {
-        null => string.Empty,
-        string s => s,
-        DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        bool b => b ? "1" : "0",
-        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-        _ => d.ToString() ?? string.Empty,
-    };
-
-    static string Alan(string metin)
-        => metin.IndexOfAny(new[] { ';', '"', '\n', '\r' }) >= 0 || metin != metin.Trim()
-            ? "\"" + metin.Replace("\"", "\"\"") + "\""
-            : metin;
 }
