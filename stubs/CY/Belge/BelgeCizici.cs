@@ -258,7 +258,7 @@ internal sealed class BelgeCizici
         if (t.Satirlar.Count == 0) return;
         double sinir = genislik * 0.42;
         double enUzun = t.Satirlar.Select(s => Olc(BelgeBicim.Kacis(s.Ad), GovdeBoyut - 0.5, false)).Where(x => x <= sinir).DefaultIfEmpty(0).Max();
-        double sekme = Math.Min(sinir, enUzun + 8);
+        double sekme = enUzun + 8; // en uzun addan sonra da 8 pt boşluk kalır
         foreach (var (ad, deger) in t.Satirlar)
         {
             var p = hedef.AddParagraph();
