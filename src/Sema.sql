@@ -146,7 +146,7 @@ CREATE TABLE IF NOT EXISTS kabul (
     cari_id INTEGER REFERENCES cari(id),
     kabul_tarihi TEXT DEFAULT (strftime('%Y-%m-%d %H:%M:%S','now','localtime')),
     musteri_irsaliye_no TEXT,
-    oncelik TEXT,
+    oncelik TEXT DEFAULT 'normal',
     teslim_eden TEXT,
     plaka TEXT,
     kantar_brut_kg REAL,
