@@ -37,8 +37,10 @@ public sealed class Sema
             ? e.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : [e.GetString() ?? ""];
 
         foreach (var p in Bolum("numaralar")) s.Numaralar[p.Name] = p.Value.GetString() ?? "";
+        // Bir alanın seçenekleri, önceki bir alanın adıyla ("tablo.alan") onunkiler olarak da verilebilir.
         foreach (var p in Bolum("secenekler"))
-            s.Secenekler[p.Name] = p.Value.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString() ?? x.Name);
+            s.Secenekler[p.Name] = p.Value.ValueKind == JsonValueKind.String ? s.Secenekler[p.Value.GetString()!]
+                : p.Value.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString() ?? x.Name);
         foreach (var p in Bolum("gorunum")) s.Gorunum[p.Name] = Liste(p.Value);
         foreach (var p in Bolum("islemler"))
             s.Islemler[p.Name] = p.Value.EnumerateArray()
