@@ -81,14 +81,13 @@ public static class Gezgin
         long? sonuc = null;
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
         {
-            var veri = new Kayit();
-            foreach (var k in kontroller) veri[k.Anahtar] = k.Deger;
-            var kalemler = kalemli ? kalemSatirlari.Select(s =>
+            static Kayit Oku(Kayit k, List<AlanKontrolu> ks)
             {
-                var kalem = new Kayit { ["id"] = s.Id > 0 ? s.Id : null };
-                foreach (var k in s.Kontroller) kalem[k.Anahtar] = k.Deger;
-                return kalem;
-            }).ToList() : null;
+                foreach (var x in ks) k[x.Anahtar] = x.Deger;
+                return k;
+            }
+            var veri = Oku(new Kayit(), kontroller);
+            var kalemler = kalemli ? kalemSatirlari.Select(s => Oku(new Kayit { ["id"] = s.Id > 0 ? s.Id : null }, s.Kontroller)).ToList() : null;
             try
             {
                 sonuc = app.Kaydet(varlik, veri, id, kalemler);
