@@ -23,7 +23,7 @@ public static partial class Kh
         if (x is decimal or double or float or int or long) return Cevir.Ondalik(x);
         string s = Metin(x).Replace(" ", string.Empty).Replace("\u00A0", string.Empty);
         if (s.Length == 0) return 0m;
-        if (s.Contains(',')) s = s.Replace(".", string.Empty).Replace(',', '.');
+        if (s.Contains(',')) s = s.LastIndexOf('.') > s.LastIndexOf(',') ? s.Replace(",", string.Empty) : s.Replace(".", string.Empty).Replace(',', '.');
         return Cevir.SayisalMi(s) ? Cevir.Ondalik(s) : 0m;
     }
 
