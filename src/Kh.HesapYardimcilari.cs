@@ -1,6 +1,7 @@
 namespace KaplamaHanePro;
 
 using System.Globalization;
+using System.Text.RegularExpressions;
 using CY.Veri;
 
 /// <summary>Ortak sabit tablolar ve hesap yardımcıları.</summary>
@@ -94,7 +95,7 @@ public static partial class Kh
     /// <summary>Esas RAL renk kodu → 4 haneli kod (ör. "RAL 9005 / …" → "9005").</summary>
     public static string RalKod4(object ral)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(Cevir.Metin(ral), @"(\d{4})");
+        var m = Regex.Match(Cevir.Metin(ral), @"(\d{4})");
         return m.Success ? m.Groups[1].Value : null;
     }
 
@@ -102,8 +103,8 @@ public static partial class Kh
     public static string RalNorm(object ral)
     {
         string s = Tr.TrBuyuk(Cevir.Metin(ral).Trim());
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"^RAL\s*", string.Empty);
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"\s+", " ");
+        s = Regex.Replace(s, @"^RAL\s*", string.Empty);
+        s = Regex.Replace(s, @"\s+", " ");
         return s.Length > 0 ? "RAL " + s : string.Empty;
     }
 

@@ -16,8 +16,8 @@ public static partial class Kh {
         var faturali = f.Metin("durum") is not ("taslak" or "iptal");
         var esleme = yazilacak
             ? app.Db.KolonTam("SELECT `sevk_kalem_id` FROM `fatura_kalem` WHERE `fatura_id` = ?", id).Where(x => x != 0).Distinct().ToList()
-            : new System.Collections.Generic.List<long>();
-        var eski = new System.Collections.Generic.List<long>();
+            : new List<long>();
+        var eski = new List<long>();
         foreach (var r in app.Db.Satirlar("SELECT `id`, `sevk_id` FROM `sevk_kalem` WHERE `fatura_id` = ?", id)) {
             if (esleme.Contains(r.Id)) continue;
             app.Db.Guncelle("sevk_kalem", new Kayit { ["fatura_id"] = null, ["faturalandi"] = 0 }, r.Id);
@@ -70,11 +70,11 @@ public static partial class Kh {
         if (t.Bos("durum"))
             t["durum"] = t.Metin("yontem") is "cek" or "senet" ? "portfoyde" : "tahsil_edildi";
         // eski faturası (taşındıysa) sonra TahsilatSonra'da yeniden hesaplanır
-        if (eski is not null) Bellek($"th_{eski.Id}", new System.Collections.Generic.List<long> { eski.Tam("fatura_id") });
+        if (eski is not null) Bellek($"th_{eski.Id}", new List<long> { eski.Tam("fatura_id") });
         return t;
     }
     public static void TahsilatSonra(Kayit t, Uygulama app) {
-        var fatlar = new System.Collections.Generic.List<long> { t.Tam("fatura_id") };
+        var fatlar = new List<long> { t.Tam("fatura_id") };
         fatlar.AddRange(Bellek($"th_{t.Id}", null));
         foreach (var fi in fatlar.Distinct()) if (fi != 0) FaturaTahsilYenile(app, fi);
     }
@@ -83,15 +83,15 @@ public static partial class Kh {
     }
 
     /// <summary>Bekleyen faturalanabilir sevk kalemlerinden taslak fatura üretir.</summary>
-    public static System.Nullable<long> FaturaTaslagi(Uygulama app, long cariId) {
+    public static long? FaturaTaslagi(Uygulama app, long cariId) {
         var satirlar = app.Db.Satirlar(
             "SELECT sk.*, s.`sevk_no`, kk.`fiyat_birimi` FROM `sevk_kalem` sk " +
             "JOIN `sevk` s ON s.`id` = sk.`sevk_id` JOIN `kabul_kalem` kk ON kk.`id` = sk.`kabul_kalem_id` " +
             "WHERE s.`cari_id` = ? AND s.`durum` = 'sevk_edildi' AND COALESCE(sk.`faturalandi`,0) = 0 AND sk.`fatura_id` IS NULL " +
             "AND sk.`tutar` > 0 ORDER BY s.`sevk_tarihi` ASC, sk.`id` ASC", cariId);
         if (satirlar.Count == 0) return null;
-        var fkalem = new System.Collections.Generic.List<Kayit>();
-        var irsaliyeler = new System.Collections.Generic.List<string>();
+        var fkalem = new List<Kayit>();
+        var irsaliyeler = new List<string>();
         foreach (var s in satirlar) {
             if (!irsaliyeler.Contains(s.Metin("sevk_no"))) irsaliyeler.Add(s.Metin("sevk_no"));
             var faturalik = Yuvarla(s.Ondalik("faturalanacak_miktar"), 3);
@@ -100,16 +100,16 @@ public static partial class Kh {
             if (faturalik > 0 && fiyat > 0)
                 fkalem.Add(new Kayit {
                     ["sevk_kalem_id"] = s.Id,
-                    ["aciklama"] = CY.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · {s.Metin("aciklama")}", 250),
+                    ["aciklama"] = Tr.Kisalt($"{s.Metin("sevk_no")} · {s.Metin("aciklama")}", 250),
                     ["miktar"] = faturalik, ["birim"] = s.Bos("fiyat_birimi") ? "kg" : s.Metin("fiyat_birimi"), ["birim_fiyat"] = fiyat
                 });
             else mal = 0;
             // ek bedeller (maskeleme / minimum iş bedeli / ek tutar) ayrı kalem olarak
             var ekBedel = Yuvarla(s.Ondalik("tutar") - mal, 2);
-            if (System.Math.Abs(ekBedel) >= 0.01m)
+            if (Math.Abs(ekBedel) >= 0.01m)
                 fkalem.Add(new Kayit {
                     ["sevk_kalem_id"] = s.Id,
-                    ["aciklama"] = CY.Veri.Tr.Kisalt($"{s.Metin("sevk_no")} · ek bedeller (maskeleme / minimum iş bedeli / ek tutar)", 250),
+                    ["aciklama"] = Tr.Kisalt($"{s.Metin("sevk_no")} · ek bedeller (maskeleme / minimum iş bedeli / ek tutar)", 250),
                     ["miktar"] = 1, ["birim"] = "adet", ["birim_fiyat"] = ekBedel
                 });
         }
@@ -147,19 +147,19 @@ public static partial class Kh {
         a["beyan_yili"] = yil.Length == 4 && yil.All(char.IsAsciiDigit) ? yil : null;
         if (a.Metin("durum") is "teslim_edildi" or "beyan_edildi" && tehlikeli) {
             // tehlikeli atık tesliminde alıcı firma, çıkış tarihi, MoTAT belge no zorunlu
-            var eksik = new System.Collections.Generic.List<string>();
+            var eksik = new List<string>();
             foreach (var (alan, ad) in new (string alan, string ad)[] {
                 ("alici_cari_id", "alıcı lisanslı firma"), ("cikis_tarihi", "çıkış tarihi"),
                 ("motat_belge_no", "MoTAT belge no"),
             }) if (a.Bos(alan)) eksik.Add(ad);
             if (eksik.Count > 0)
-                throw new CY.Veri.Hata($"Tehlikeli atık teslim edilirken şunlar zorunludur: {string.Join(", ", eksik)}.");
+                throw new Hata($"Tehlikeli atık teslim edilirken şunlar zorunludur: {string.Join(", ", eksik)}.");
         }
         return a;
     }
 
     /// <summary>Depodaki tehlikeli atığın izni dolmasına kalan gün (negatif = süresi geçti).</summary>
-    public static System.Nullable<long> AtikKalanGun(Kayit a) =>
+    public static long? AtikKalanGun(Kayit a) =>
         a.Metin("durum") != "depoda" || a.Bos("depo_giris_tarihi") ? null
             : (a.Bos("azami_depolama_gun") ? 180 : a.Tam("azami_depolama_gun"))
               - GunSay(a["depo_giris_tarihi"], null);
@@ -179,10 +179,10 @@ public static partial class Kh {
     }
 
     /// <summary>Üretim hatları (aktif olmayanların adına durumu eklenir).</summary>
-    public static System.Collections.Generic.List<(long Id, string Ad)> Hatlar(Uygulama app) =>
+    public static List<(long Id, string Ad)> Hatlar(Uygulama app) =>
         app.Listele("ekipman", new Kosul { ["uretim_hatti"] = 1 }, "ad ASC").Select(e =>
             (e.Id, e.Metin("ad") + (e.Metin("durum") != "aktif" ? $" ({(e.Metin("durum") == "arizali" ? "arızalı" : "bakımda")})" : ""))).ToList();
-    public static long VarsayilanHat(Uygulama app, System.Collections.Generic.List<(long Id, string Ad)> hatlar) {
+    public static long VarsayilanHat(Uygulama app, List<(long Id, string Ad)> hatlar) {
         if (hatlar.Count == 0) return 0;
         // bugün için iptal olmayan partisi planlanmış ilk hat; yoksa bekleyen işlerden
         // birine uygun ilk aktif hat; o da yoksa ilk hat
@@ -192,7 +192,7 @@ public static partial class Kh {
         foreach (var (id, _) in hatlar) {
             var e = app.Bul("ekipman", id);
             if (e is null || e.Metin("durum") != "aktif") continue;
-            var uygun = e.Metin("uygun_islemler").Split(',', System.StringSplitOptions.RemoveEmptyEntries);
+            var uygun = e.Metin("uygun_islemler").Split(',', StringSplitOptions.RemoveEmptyEntries);
             if (bekleyen.Any(r => uygun.Length == 0 || uygun.Contains(r.Metin("tur")))) return id;
         }
         return hatlar[0].Id;
@@ -200,13 +200,13 @@ public static partial class Kh {
 
     /// <summary>Bekleyen adedi olan kabul kalemleri (iptal kabuller hariç), bekleyen oranında
     /// m²/kg ile. Hattın uygun işlem türlerine göre süzülebilir.</summary>
-    public static System.Collections.Generic.List<Kayit> BekleyenKalemler(Uygulama app, Kayit hat = null) {
-        var turler = hat is null ? new System.Collections.Generic.List<string>() : hat.Metin("uygun_islemler").Split(',', System.StringSplitOptions.RemoveEmptyEntries).ToList();
+    public static List<Kayit> BekleyenKalemler(Uygulama app, Kayit hat = null) {
+        var turler = hat is null ? new List<string>() : hat.Metin("uygun_islemler").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
         var kalemler = app.Db.Satirlar(
             "SELECT kk.*, k.`kabul_no`, k.`cari_id`, k.`termin_tarihi`, k.`oncelik`, h.`islem_turu`, h.`hizmet_adi` " +
             "FROM `kabul_kalem` kk JOIN `kabul` k ON k.`id` = kk.`kabul_id` LEFT JOIN `hizmet` h ON h.`id` = kk.`hizmet_id` " +
             "WHERE kk.`bekleyen_adet` > 0 AND COALESCE(k.`durum`,'') != 'iptal' ORDER BY k.`termin_tarihi` ASC, kk.`id` ASC");
-        var liste = new System.Collections.Generic.List<Kayit>();
+        var liste = new List<Kayit>();
         foreach (var k in kalemler) {
             var tur = k.Metin("islem_turu"); if (tur.Length == 0) tur = "diger";
             if (turler.Count > 0 && !turler.Contains(tur)) continue;
@@ -228,14 +228,14 @@ public static partial class Kh {
 
     /// <summary>Renk sıralaması: toz boya partileri önce, açıktan koyuya ve RAL'e göre;
     /// diğer işlemler sonra, sıra numarasına göre.</summary>
-    public static System.Collections.Generic.List<Kayit> RenkSirala(Uygulama app, System.Collections.Generic.IEnumerable<Kayit> partiler) =>
+    public static List<Kayit> RenkSirala(Uygulama app, IEnumerable<Kayit> partiler) =>
         partiler.Select(p => {
             var toz = p.Metin("islem_turu") == "toz_boya";
             return (p, grup: toz ? 0 : 1, ak: toz ? -PartiAciklik(app, p) : 0m, ral: toz ? RalNorm(p["ral_kodu"]) : "", sira: p.Tam("sira"), id: p.Id);
         }).OrderBy(x => x.grup).ThenBy(x => x.ak).ThenBy(x => x.ral, StringComparer.Ordinal).ThenBy(x => x.sira).ThenBy(x => x.id).Select(x => x.p).ToList();
 
     /// <summary>Toz boya partileri arasında ardışık RAL değişim sayısı.</summary>
-    public static int RenkDegisim(System.Collections.Generic.IEnumerable<Kayit> partiler) {
+    public static int RenkDegisim(IEnumerable<Kayit> partiler) {
         var sayac = 0; string once = null;
         foreach (var p in partiler) {
             if (p.Metin("islem_turu") != "toz_boya") continue;
@@ -248,7 +248,7 @@ public static partial class Kh {
 
     /// <summary>Partinin toz stoğu yeterliliği: null = toz boyalı iş değil, false =
     /// toz malzemesi seçilmemiş ya da stok yetersiz.</summary>
-    public static System.Nullable<bool> TozYeterli(Uygulama app, Kayit p) {
+    public static bool? TozYeterli(Uygulama app, Kayit p) {
         if (p.Metin("islem_turu") != "toz_boya") return null;
         if (p.Bos("malzeme_id")) return false;
         return app.Db.DegerOndalik("SELECT `stok_miktar` FROM `malzeme` WHERE `id` = ?", p.Tam("malzeme_id")) + 0.0005m >= p.Ondalik("teorik_toz_kg");
@@ -257,14 +257,14 @@ public static partial class Kh {
     // ---------------- teslim ----------------
 
     /// <summary>Teslime hazır bekleyenler (cari bazında, eskiden yeniye).</summary>
-    public static System.Collections.Generic.List<(long CariId, System.Collections.Generic.List<Kayit> Kalemler)> TeslimBekleyenler(Uygulama app, long cariId = 0) {
+    public static List<(long CariId, List<Kayit> Kalemler)> TeslimBekleyenler(Uygulama app, long cariId = 0) {
         var sql = "SELECT kk.*, k.`kabul_no`, k.`cari_id`, k.`hazir_bildirimi`, k.`musteri_irsaliye_no` FROM `kabul_kalem` kk " +
                   "JOIN `kabul` k ON k.`id` = kk.`kabul_id` WHERE (kk.`hazir_adet` > 0 OR kk.`iade_adet` > kk.`sevk_iade_adet`) " +
                   "AND COALESCE(k.`durum`,'') != 'iptal'" + (cariId != 0 ? " AND k.`cari_id` = ?" : "") + " ORDER BY k.`cari_id` ASC, kk.`hazir_tarihi` ASC, kk.`id` ASC";
-        var sonuc = new System.Collections.Generic.List<(long CariId, System.Collections.Generic.List<Kayit> Kalemler)>();
+        var sonuc = new List<(long CariId, List<Kayit> Kalemler)>();
         foreach (var r in cariId != 0 ? app.Db.Satirlar(sql, cariId) : app.Db.Satirlar(sql)) {
             var c = r.Tam("cari_id");
-            if (sonuc.Count == 0 || sonuc[^1].CariId != c) sonuc.Add((c, new System.Collections.Generic.List<Kayit>()));
+            if (sonuc.Count == 0 || sonuc[^1].CariId != c) sonuc.Add((c, new List<Kayit>()));
             sonuc[^1].Kalemler.Add(r);
         }
         return sonuc;
@@ -276,21 +276,21 @@ public static partial class Kh {
     /// için zorunlu alanlar; açtığı atık teslim edilmişse banyo değişimi geri alınamaz.</summary>
     public static Kayit BanyoOnce(Kayit b, Kayit eski, Uygulama app) {
         var deger = b.Ondalik("deger");
-        decimal? alt = CY.Veri.Cevir.NullVeyaBos(b["alt_limit"]) ? null : b.Ondalik("alt_limit");
-        decimal? ust = CY.Veri.Cevir.NullVeyaBos(b["ust_limit"]) ? null : b.Ondalik("ust_limit");
+        decimal? alt = Cevir.NullVeyaBos(b["alt_limit"]) ? null : b.Ondalik("alt_limit");
+        decimal? ust = Cevir.NullVeyaBos(b["ust_limit"]) ? null : b.Ondalik("ust_limit");
         if (alt is not null && ust is not null && alt > ust) throw new DogrulamaHatasi("ust_limit", "Üst limit alt limitten küçük olamaz.");
         b["limit_disi"] = (alt != null && deger < alt) || (ust != null && deger > ust) ? 1L : 0L;
         var islem = b.Metin("islem");
         if (islem == "takviye" && (b.Bos("takviye_malzeme_id") || b.Ondalik("takviye_miktar") <= 0))
-            throw new CY.Veri.Hata("Kimyasal takviyesinde takviye kimyasalını ve miktarını girin.");
+            throw new Hata("Kimyasal takviyesinde takviye kimyasalını ve miktarını girin.");
         if (islem == "banyo_degisimi") {
             if (b.Bos("atik_kodu") || b.Ondalik("atik_miktar_kg") <= 0)
-                throw new CY.Veri.Hata("Banyo değişiminde oluşan atığın kodunu ve miktarını girin (tehlikeli atık defterine kaydedilir).");
+                throw new Hata("Banyo değişiminde oluşan atığın kodunu ve miktarını girin (tehlikeli atık defterine kaydedilir).");
         }
         if (eski is not null && !eski.Bos("atik_id") && islem != "banyo_degisimi") {
             var bagli = app.Bul("atik", eski.Tam("atik_id"));
             if (bagli is not null && bagli.Metin("durum") != "depoda")
-                throw new CY.Veri.Hata("Bu analizden açılan atık kaydı teslim edilmiş; banyo değişimi geri alınamaz.");
+                throw new Hata("Bu analizden açılan atık kaydı teslim edilmiş; banyo değişimi geri alınamaz.");
         }
         return b;
     }

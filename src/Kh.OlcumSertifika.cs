@@ -111,7 +111,7 @@ FROM `stok_hareket` WHERE `malzeme_id` = ? AND `hareket_turu` = 'alis' AND `biri
                     break;
                 }
                 case "ISO_7599": {
-                    var sinifDigit = System.Text.RegularExpressions.Regex.Replace(o.Metin("eloksal_sinifi"), @"\D", string.Empty);
+                    var sinifDigit = Regex.Replace(o.Metin("eloksal_sinifi"), @"\D", string.Empty);
                     var sinifNo = sinifDigit.Length > 0 ? Cevir.Tam(sinifDigit) : 0L;
                     if (sinifNo == 0) sinifNo = (long)(hmin ?? 15);
                     decimal yerSinir = 0.8m;

@@ -51,7 +51,7 @@ namespace KaplamaHanePro
                     Tr.TarihEkle(Tr.Bugun(), -30, "day"));
                 decimal kalemM2 = kalem.Tam("adet") > 0 ? kalem.Ondalik("m2") * adet / kalem.Tam("adet") : 0;
                 decimal carpan = u.Metin("karar") == "soyup_yeniden_boya"
-                    ? app.SektorAyarOndalik("soyma_katsayisi", (decimal)1.5)
+                    ? app.SektorAyarOndalik("soyma_katsayisi", 1.5m)
                     : 1m;
                 u["ek_maliyet"] = Yuvarla(kalemM2 * oran * carpan, 2);
             }

@@ -16,7 +16,7 @@ public static class KhBelgeler
 
     /// <summary>Boş satırları eler.</summary>
     public static KutuIcerigi Kutu(string baslik, params string[] satirlar)
-        => new(baslik, satirlar.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s).ToArray());
+        => new(baslik, satirlar.Where(s => !string.IsNullOrWhiteSpace(s)).ToArray());
 
     static string K(string? s) => BelgeBicim.Kacis(s ?? string.Empty);
 
@@ -26,7 +26,7 @@ public static class KhBelgeler
     {
         var cari = app.Bul("cari", kayit.Tam("cari_id"));
         var kalemler = app.Kalemler("kabul", kayit.Id);
-        var net = System.Math.Max(0m, kayit.Ondalik("kantar_brut_kg") - kayit.Ondalik("kantar_dara_kg"));
+        var net = Math.Max(0m, kayit.Ondalik("kantar_brut_kg") - kayit.Ondalik("kantar_dara_kg"));
 
         b.IkiSutun(
             sol => sol.Kutu("Müşteri", k => k.TanimTablosu(new (string, string)[]
@@ -135,7 +135,7 @@ public static class KhBelgeler
                 K(a.Metin("musteri")),
                 K(ka?.Metin("parca_tanimi")) + (kart != null && !kart.Bos("maskeleme_talimati") ? $"\n{K(Tr.Kisalt(kart.Metin("maskeleme_talimati"), 80))}" : ""),
                 Tr.SayiBicim(a["adet"], 0),
-                askiBasina <= 0 ? "—" : ((long)System.Math.Ceiling(a.Tam("adet") / (decimal)askiBasina)).ToString(Inv),
+                askiBasina <= 0 ? "—" : ((long)Math.Ceiling(a.Tam("adet") / (decimal)askiBasina)).ToString(Inv),
                 Tr.SayiBicim(a["m2"], 1),
                 Tr.SayiBicim(a["kg"], 0),
                 a.Bos("yuklendi") ? "□" : "Yüklendi"

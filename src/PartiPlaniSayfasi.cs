@@ -178,7 +178,7 @@ public static class PartiPlaniSayfasi
     /// <summary>Seçilen kalemlerden yeni parti oluşturur ve toz stoğunun yeterliliğini
     /// bildirir.</summary>
     private static void Olustur(Uygulama app, long hatId, string tarih, List<(CheckBox sec, SayiAlani adet, long kalemId)> secimler,
-        bool yeniden, int mevcut, System.Action bitti)
+        bool yeniden, int mevcut, Action bitti)
     {
         var satirlar = secimler.Where(s => s.sec.IsChecked == true && s.adet.Deger is > 0).Select(s => new Kayit
         {
@@ -215,7 +215,7 @@ public static class PartiPlaniSayfasi
 
     /// <summary>Otomatik parti: bekleyen kalemler işlem türü + RAL anahtarı bazında gruplanır, hat
     /// kapasitesine göre bölünür.</summary>
-    public static int Otomatik(Uygulama app, Kayit hat, string tarih, int mevcut, System.Action bitti)
+    public static int Otomatik(Uygulama app, Kayit hat, string tarih, int mevcut, Action bitti)
     {
         var gruplar = new Dictionary<string, List<Kayit>>(StringComparer.Ordinal);
         var anahtarlar = new List<string>();
@@ -332,7 +332,7 @@ public static class PartiPlaniSayfasi
 
     /// <summary>Renk sıralama: planlı partileri toz kartındaki açıklık değerine göre açıktan koyuya
     /// dizer; toz kartı yoksa RAL tablosundaki parlaklığı kullanır. Renk değişimi en aza iner.</summary>
-    public static void Sirala(Uygulama app, List<Kayit> tum, long renkDk, System.Action bitti)
+    public static void Sirala(Uygulama app, List<Kayit> tum, long renkDk, Action bitti)
     {
         var planli = tum.Where(p => p.Metin("durum") == "planlandi").ToList();
         var basla = tum.Count - planli.Count;
