@@ -43,7 +43,7 @@ public static class HatTerminaliSayfasi
 
         Kayit? parti = pid > 0 ? app.Bul("parti", pid) : null;
         if (parti is not null) hatId = parti.Tam("ekipman_id");
-        if (hatId == 0 || hatlar.All(h => h.Item1 != hatId)) hatId = Kh.VarsayilanHat(app, hatlar);
+        if (hatId == 0 || hatlar.All(h => h.Id != hatId)) hatId = Kh.VarsayilanHat(app, hatlar);
         if (hatId == 0)
             return Ui.Kart(Ui.Bos("Tanımlı üretim hattı yok.", "fabrika"));
 
@@ -61,7 +61,7 @@ public static class HatTerminaliSayfasi
         }
 
         // Hat seçimi üstte, her ekranda kalır.
-        var hatSecim = Ui.Secim(null, hatlar.Select(h => new SecimOgesi(h.Item1.ToString(Inv), h.Item2)),
+        var hatSecim = Ui.Secim(null, hatlar.Select(h => new SecimOgesi(h.Id.ToString(Inv), h.Ad)),
             hatId.ToString(Inv), "Seçiniz…", false, null);
         hatSecim.Width = 320;
         hatSecim.Degisti += (_, _) =>

@@ -18,9 +18,9 @@ public static partial class Kh
     /// banyo değişiminde tehlikeli atık defterine kayıt; limit dışı değerde uyarı.</summary>
     public static void BanyoSonra(Kayit b, Kayit? eski, Uygulama app)
     {
-        var sess = new KaydetSecenek { Sessiz = true, Denetim = false };
-        string ekCad = b.Bos("ekipman_id") ? "" : app.GorunumAdi("ekipman", b.Tam("ekipman_id"));
-        string banyoCad = app.Goster("banyo_analiz", "banyo", b["banyo"]);
+        var sessiz = new KaydetSecenek { Sessiz = true, Denetim = false };
+        string ekipmanAd = b.Bos("ekipman_id") ? "" : app.GorunumAdi("ekipman", b.Tam("ekipman_id"));
+        string banyoAd = app.Goster("banyo_analiz", "banyo", b["banyo"]);
         var duz = new Kayit();
 
         // 1) TAKVİYE → elde tüketim hareketi (stok düşer). Yoksa veya miktar 0 ise varsa kaldırılır.
@@ -34,12 +34,12 @@ public static partial class Kh
                 ["hareket_turu"] = "tuketim_diger",
                 ["miktar"] = b.Ondalik("takviye_miktar"),
                 ["belge_no"] = b.Metin("analiz_no"),
-                ["aciklama"] = "Banyo takviyesi · " + banyoCad + (ekCad.Length > 0 ? " · " + ekCad : ""),
+                ["aciklama"] = "Banyo takviyesi · " + banyoAd + (ekipmanAd.Length > 0 ? " · " + ekipmanAd : ""),
             };
             if (stokHareketId != 0 && app.Bul("stok_hareket", stokHareketId) is not null)
-                app.Kaydet("stok_hareket", hareket, stokHareketId, null, sess);
+                app.Kaydet("stok_hareket", hareket, stokHareketId, null, sessiz);
             else
-                duz["stok_hareket_id"] = app.Kaydet("stok_hareket", hareket, null, null, sess);
+                duz["stok_hareket_id"] = app.Kaydet("stok_hareket", hareket, null, null, sessiz);
         }
         else if (stokHareketId != 0)
         {
@@ -60,24 +60,24 @@ public static partial class Kh
                 ["ekipman_id"] = b["ekipman_id"],
                 ["olusma_tarihi"] = Gun(b["tarih"]),
                 ["depo_giris_tarihi"] = Gun(b["tarih"]),
-                ["aciklama"] = "Banyo değişimi (" + b.Metin("analiz_no") + "): " + banyoCad + (ekCad.Length > 0 ? " · " + ekCad : ""),
+                ["aciklama"] = "Banyo değişimi (" + b.Metin("analiz_no") + "): " + banyoAd + (ekipmanAd.Length > 0 ? " · " + ekipmanAd : ""),
             };
             var mevcut = atikId != 0 ? app.Bul("atik", atikId) : null;
             if (mevcut is not null)
             {
                 if (mevcut.Metin("durum") == "depoda")           // lisanslı firmaya göndereni elle düzenlemiyoruz
-                    app.Kaydet("atik", atik, atikId, null, sess);
+                    app.Kaydet("atik", atik, atikId, null, sessiz);
             }
             else
             {
                 atik["durum"] = "depoda";
-                duz["atik_id"] = app.Kaydet("atik", atik, null, null, sess);
+                duz["atik_id"] = app.Kaydet("atik", atik, null, null, sessiz);
                 app.Bildir("bilgi", "Banyo değişimi için tehlikeli atık defterine kayıt açıldı ("
                     + Tr.SayiKisa(b.Ondalik("atik_miktar_kg"), 1) + " kg).");
             }
         }
-        else if (atikId != 0 && app.Bul("atik", atikId) is { } mevAtik
-                 && mevAtik.Metin("durum") == "depoda")          // işlem artık banyo değişimi değil; depodaki atık kaydı kaldırılır
+        else if (atikId != 0 && app.Bul("atik", atikId) is { } mevcutAtik
+                 && mevcutAtik.Metin("durum") == "depoda")          // işlem artık banyo değişimi değil; depodaki atık kaydı kaldırılır
         {
             app.Db.SilId("atik", atikId);
             duz["atik_id"] = null;
@@ -89,7 +89,7 @@ public static partial class Kh
         if (b.Tam("limit_disi") == 1 && (eski is null || eski.Tam("limit_disi") != 1
                                           || !AyniDeger(eski["deger"], b["deger"])))
         {
-            app.Bildir("uyari", banyoCad + (ekCad.Length > 0 ? " (" + ekCad + ")" : "")
+            app.Bildir("uyari", banyoAd + (ekipmanAd.Length > 0 ? " (" + ekipmanAd + ")" : "")
                 + ": " + app.Goster("banyo_analiz", "parametre", b["parametre"]) + " "
                 + Tr.SayiKisa(b["deger"], 2) + " " + b.Metin("birim")
                 + " — limit dışı (" + Tr.SayiKisa(b["alt_limit"], 2) + " – "
@@ -264,7 +264,7 @@ public static partial class Kh
 
     sealed class KalemAra
     {
-        public CY.Veri.Kayit S = null!, Hizmet = null!, Parca = null!;
+        public CY.Veri.Kayit Satir = null!, Hizmet = null!, Parca = null!;
         public long Adet;
         public decimal Kg, M2, Metre, Miktar;
         public string Birim = "kg";

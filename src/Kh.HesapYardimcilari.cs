@@ -221,16 +221,16 @@ public static partial class Kh
         long cariId = kabul.Tam("cari_id");
         string oncelik = kabul.MetinVeyaNull("oncelik") ?? "normal";
         var ara = new List<KalemAra>();
-        foreach (var S in satirlar)
+        foreach (var satir in satirlar)
         {
-            var hizmet = !Cevir.Bos(S["hizmet_id"]) ? app.Bul("hizmet", S.Tam("hizmet_id")) : null;
-            var parca = !Cevir.Bos(S["parca_karti_id"]) ? app.Bul("parca_karti", S.Tam("parca_karti_id")) : null;
-            long adet = Math.Max(0, S.Tam("adet"));
-            decimal kg = S.Ondalik("kg");
-            decimal m2 = S.Ondalik("m2"), metre = S.Ondalik("metre"),
-                kalinlik = S.Ondalik("kalinlik_mm") is 0 ? Ond(parca, "kalinlik_mm") : S.Ondalik("kalinlik_mm"),
-                cevre = S.Ondalik("cevre_mm") is 0 ? Ond(parca, "cevre_mm") : S.Ondalik("cevre_mm");
-            string cins = S.Metin("malzeme_cinsi"); if (cins.Length == 0) cins = Mt(parca, "malzeme_cinsi"); if (cins.Length == 0) cins = "celik";
+            var hizmet = !Cevir.Bos(satir["hizmet_id"]) ? app.Bul("hizmet", satir.Tam("hizmet_id")) : null;
+            var parca = !Cevir.Bos(satir["parca_karti_id"]) ? app.Bul("parca_karti", satir.Tam("parca_karti_id")) : null;
+            long adet = Math.Max(0, satir.Tam("adet"));
+            decimal kg = satir.Ondalik("kg");
+            decimal m2 = satir.Ondalik("m2"), metre = satir.Ondalik("metre"),
+                kalinlik = satir.Ondalik("kalinlik_mm") is 0 ? Ond(parca, "kalinlik_mm") : satir.Ondalik("kalinlik_mm"),
+                cevre = satir.Ondalik("cevre_mm") is 0 ? Ond(parca, "cevre_mm") : satir.Ondalik("cevre_mm");
+            string cins = satir.Metin("malzeme_cinsi"); if (cins.Length == 0) cins = Mt(parca, "malzeme_cinsi"); if (cins.Length == 0) cins = "celik";
             var uy = new List<string>();
             if (parca != null) // eksik miktarları parça kartındaki birim kg/m²/metre değerlerinden tamamla
             {
@@ -240,7 +240,7 @@ public static partial class Kh
                 if (metre <= 0 && bMt > 0) metre = adet * bMt;
             }
             if (m2 <= 0) m2 = M2Hesapla(cins, kg, kalinlik, metre, cevre); // m² hâlâ yoksa kg/kalınlık ya da metre/çevreden hesap
-            string fb = S.Metin("fiyat_birimi"); if (fb.Length == 0) fb = Mt(hizmet, "fiyat_birimi"); if (fb.Length == 0) fb = "kg";
+            string fb = satir.Metin("fiyat_birimi"); if (fb.Length == 0) fb = Mt(hizmet, "fiyat_birimi"); if (fb.Length == 0) fb = "kg";
             if (!FiyatBirim.ContainsKey(fb)) fb = "kg";
             string islemTuru = Mt(hizmet, "islem_turu");
             bool cikisKg = Mt(hizmet, "fatura_agirligi") == "cikis_kg";
@@ -256,7 +256,7 @@ public static partial class Kh
                 uy.Add($"Tutar tahmini çıkış ağırlığıyla (çinko alımı %{Tr.SayiKisa(cinkoAlim, 4)}) hesaplandı; sevkte gerçek çıkış tartımı kullanılır.");
             if (fb == "m2" && m2 <= 0 && adet > 0)
                 uy.Add("m² hesaplanamadı: sac kalınlığı ve kg ya da profil çevresi ve metre girin (veya parça kartı seçin).");
-            var hasar = S.Metin("hasar").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != "0").ToList();
+            var hasar = satir.Metin("hasar").Split(',', StringSplitOptions.RemoveEmptyEntries).Where(x => x != "0").ToList();
             bool onay = false;
             if (islemTuru == "sicak_daldirma_galvaniz")
             {
@@ -273,44 +273,44 @@ public static partial class Kh
             }
             if (islemTuru is "sicak_daldirma_galvaniz" or "eloksal" && hasar.Any(x => x is "eski_boyali" or "yagli"))
                 uy.Add("Eski boya / yağ işaretli: işlemden önce kumlama ya da söküm hizmeti önerilir.");
-            ara.Add(new KalemAra { S = S, Hizmet = hizmet, Parca = parca, Adet = adet, Kg = kg, M2 = m2, Metre = metre, Birim = fb, Miktar = miktar, Uyarilar = uy, Onay = onay });
+            ara.Add(new KalemAra { Satir = satir, Hizmet = hizmet, Parca = parca, Adet = adet, Kg = kg, M2 = m2, Metre = metre, Birim = fb, Miktar = miktar, Uyarilar = uy, Onay = onay });
         }
         var ton = new Dictionary<string, decimal>(StringComparer.Ordinal);
-        foreach (var Ax in ara) { string ak = Ax.S.Tam("hizmet_id").ToString(Inv) + "|" + Ax.Birim; ton[ak] = (ton.TryGetValue(ak, out var v) ? v : 0m) + Ax.Miktar; }
+        foreach (var a in ara) { string ak = a.Satir.Tam("hizmet_id").ToString(Inv) + "|" + a.Birim; ton[ak] = (ton.TryGetValue(ak, out var v) ? v : 0m) + a.Miktar; }
         var sonuc = new List<KalemHesap>();
-        foreach (var A in ara)
+        foreach (var a in ara)
         {
-            var S = A.S; var hizmet = A.Hizmet;
-            string ralGrubu = S.MetinVeyaNull("ral_grubu") ?? "standart";
-            var fiyat = FiyatBul(app, cariId, S.Tam("hizmet_id"), A.Birim, ralGrubu, ton[S.Tam("hizmet_id").ToString(Inv) + "|" + A.Birim], tarih, A.Parca);
-            decimal elle = S.Ondalik("birim_fiyat");
+            var satir = a.Satir; var hizmet = a.Hizmet;
+            string ralGrubu = satir.MetinVeyaNull("ral_grubu") ?? "standart";
+            var fiyat = FiyatBul(app, cariId, satir.Tam("hizmet_id"), a.Birim, ralGrubu, ton[satir.Tam("hizmet_id").ToString(Inv) + "|" + a.Birim], tarih, a.Parca);
+            decimal elle = satir.Ondalik("birim_fiyat");
             bool elleSaglandi = elle > 0 && Math.Abs(elle - fiyat.Fiyat) > 0.005m;
             var bf = elle > 0 ? elle : fiyat.Fiyat;
-            decimal zam = !elleSaglandi && fiyat.Hepsi ? RalZam(app, S.Metin("ral_grubu")) : 0m;
+            decimal zam = !elleSaglandi && fiyat.Hepsi ? RalZam(app, satir.Metin("ral_grubu")) : 0m;
             decimal acil = Ond(hizmet, "acil_zam_yuzde");
-            decimal oz = oncelik == "acil" ? acil : oncelik == "ekspres" ? 2m * acil : 0m;
-            decimal zo = S.Ondalik("zorluk");
-            if (zo == 0) zo = 1m;
-            decimal iEf = Yuvarla(bf * zo * (1 + zam / 100) * (1 + oz / 100), 2);
-            decimal mas = !Cevir.Bos(S["maskeleme"]) ? A.Adet * Ond(hizmet, "maskeleme_ucreti_adet") : 0m;
-            decimal tutar = Yuvarla(A.Miktar * iEf, 2) + mas;
-            var inot = new List<string>();
-            if (bf <= 0) { inot.Add("Fiyat girilmeli"); A.Uyarilar.Add("Fiyat listesinde uygun satır yok: birim fiyatı elle girin."); }
+            decimal oncelikZam = oncelik == "acil" ? acil : oncelik == "ekspres" ? 2m * acil : 0m;
+            decimal zorluk = satir.Ondalik("zorluk");
+            if (zorluk == 0) zorluk = 1m;
+            decimal efektifFiyat = Yuvarla(bf * zorluk * (1 + zam / 100) * (1 + oncelikZam / 100), 2);
+            decimal mas = !Cevir.Bos(satir["maskeleme"]) ? a.Adet * Ond(hizmet, "maskeleme_ucreti_adet") : 0m;
+            decimal tutar = Yuvarla(a.Miktar * efektifFiyat, 2) + mas;
+            var notlar = new List<string>();
+            if (bf <= 0) { notlar.Add("Fiyat girilmeli"); a.Uyarilar.Add("Fiyat listesinde uygun satır yok: birim fiyatı elle girin."); }
             else if (elleSaglandi)
             {
-                inot.Add("Elle fiyat" + (fiyat.Fiyat > 0 ? " (liste: " + Tr.ParaBicim(fiyat.Fiyat, "₺") + ")" : string.Empty));
+                notlar.Add("Elle fiyat" + (fiyat.Fiyat > 0 ? " (liste: " + Tr.ParaBicim(fiyat.Fiyat, "₺") + ")" : string.Empty));
                 if (fiyat.Fiyat > 0 && elle < fiyat.Fiyat * 0.9m)
-                    A.Uyarilar.Add("Elle girilen fiyat liste fiyatının %10'dan fazla altında (liste: " + Tr.ParaBicim(fiyat.Fiyat, "₺") + ").");
+                    a.Uyarilar.Add("Elle girilen fiyat liste fiyatının %10'dan fazla altında (liste: " + Tr.ParaBicim(fiyat.Fiyat, "₺") + ").");
             }
-            else inot.Add(fiyat.Kaynak + (fiyat.Kademe > 0 ? " · kademe ≥ " + Tr.SayiKisa(fiyat.Kademe, 4) + " " + FiyatBirim.GetValueOrDefault(A.Birim, string.Empty) : string.Empty));
-            if (zam > 0) inot.Add(RalGrup.GetValueOrDefault(S.Metin("ral_grubu"), string.Empty) + " +%" + Tr.SayiKisa(zam, 4));
-            if (oz > 0) inot.Add((oncelik == "ekspres" ? "Ekspres" : "Acil") + " +%" + Tr.SayiKisa(oz, 4));
-            if (zo != 1) inot.Add("Zorluk ×" + Tr.SayiKisa(zo, 2));
-            if (mas > 0) inot.Add("Maskeleme " + Tr.ParaBicim(mas, "₺"));
+            else notlar.Add(fiyat.Kaynak + (fiyat.Kademe > 0 ? " · kademe ≥ " + Tr.SayiKisa(fiyat.Kademe, 4) + " " + FiyatBirim.GetValueOrDefault(a.Birim, string.Empty) : string.Empty));
+            if (zam > 0) notlar.Add(RalGrup.GetValueOrDefault(satir.Metin("ral_grubu"), string.Empty) + " +%" + Tr.SayiKisa(zam, 4));
+            if (oncelikZam > 0) notlar.Add((oncelik == "ekspres" ? "Ekspres" : "Acil") + " +%" + Tr.SayiKisa(oncelikZam, 4));
+            if (zorluk != 1) notlar.Add("Zorluk ×" + Tr.SayiKisa(zorluk, 2));
+            if (mas > 0) notlar.Add("Maskeleme " + Tr.ParaBicim(mas, "₺"));
             sonuc.Add(new KalemHesap
             {
-                Kg = Yuvarla(A.Kg, 2), M2 = Yuvarla(A.M2, 3), Metre = Yuvarla(A.Metre, 2), FiyatBirimi = A.Birim, Miktar = Yuvarla(A.Miktar, 3), BirimFiyat = Yuvarla(bf, 2), ListeFiyati = fiyat.Fiyat,
-                EfektifFiyat = iEf, MaskelemeTutari = mas, Tutar = Yuvarla(tutar, 2), FiyatNotu = Tr.Kisalt(string.Join(" · ", inot), 250), OnayGerekli = A.Onay ? 1 : 0, Uyarilar = A.Uyarilar,
+                Kg = Yuvarla(a.Kg, 2), M2 = Yuvarla(a.M2, 3), Metre = Yuvarla(a.Metre, 2), FiyatBirimi = a.Birim, Miktar = Yuvarla(a.Miktar, 3), BirimFiyat = Yuvarla(bf, 2), ListeFiyati = fiyat.Fiyat,
+                EfektifFiyat = efektifFiyat, MaskelemeTutari = mas, Tutar = Yuvarla(tutar, 2), FiyatNotu = Tr.Kisalt(string.Join(" · ", notlar), 250), OnayGerekli = a.Onay ? 1 : 0, Uyarilar = a.Uyarilar,
             });
         }
         return sonuc;
@@ -320,9 +320,9 @@ public static partial class Kh
     public static string Termin(Uygulama app, Kayit kabul, IReadOnlyList<Kayit> satirlar)
     {
         long gun = 0;
-        foreach (var S in satirlar)
+        foreach (var satir in satirlar)
         {
-            var hizmet = !Cevir.Bos(S["hizmet_id"]) ? app.Bul("hizmet", S.Tam("hizmet_id")) : null;
+            var hizmet = !Cevir.Bos(satir["hizmet_id"]) ? app.Bul("hizmet", satir.Tam("hizmet_id")) : null;
             gun = Math.Max(gun, hizmet == null || hizmet["standart_sure_gun"] == null ? 3 : hizmet.Tam("standart_sure_gun"));
         }
         if (gun == 0) gun = 3;

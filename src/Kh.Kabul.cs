@@ -120,7 +120,7 @@ public static partial class Kh
             "SELECT p.`durum` AS d, SUM(pk.`adet`) AS a FROM `parti_kalem` pk " +
             "JOIN `parti` p ON p.`id` = pk.`parti_id` WHERE pk.`kabul_kalem_id` = ? GROUP BY p.`durum`", id))
             if (durum.ContainsKey(r.Metin("d"))) durum[r.Metin("d")] = r.Tam("a");
-        long yeniTurl = 0, hurda = 0, fireHazir = 0, iadeTurl = 0, iadeHazir = 0;
+        long yenidenToplam = 0, hurda = 0, fireHazir = 0, iadeToplam = 0, iadeHazir = 0;
         foreach (var r in app.Db.Satirlar(
             "SELECT `karar`, `asama`, SUM(`adet`) AS a FROM `uygunsuzluk` WHERE `kabul_kalem_id` = ? " +
             "GROUP BY `karar`, `asama`", id))
@@ -128,9 +128,9 @@ public static partial class Kh
             var a = r.Tam("a"); var kabul = r.Metin("asama") == "kabul";
             switch (r.Metin("karar"))
             {
-                case "yeniden_islem" or "soyup_yeniden_boya": yeniTurl += a; break;
+                case "yeniden_islem" or "soyup_yeniden_boya": yenidenToplam += a; break;
                 case "hurda": hurda += a; if (kabul) { fireHazir += a; } break;
-                case "iade": iadeTurl += a; if (kabul) { iadeHazir += a; } break;
+                case "iade": iadeToplam += a; if (kabul) { iadeHazir += a; } break;
             }
         }
         long sevk = 0, sevkIade = 0; // sevkedilen ve müşterinin geri getirdiği (iade sevki)
@@ -153,12 +153,12 @@ public static partial class Kh
                 r.Tam("pid"));
             if (girilen > 0) cikisKg += r.Ondalik("c") * r.Ondalik("kg") / girilen;
         }
-        var bekleyen = Math.Max(0, toplam - planlanan - teslim - onayli + yeniTurl - fireHazir - iadeHazir);
-        var hazir = Math.Max(0, onayli - yeniTurl - (hurda - fireHazir) - (iadeTurl - iadeHazir) - sevk);
+        var bekleyen = Math.Max(0, toplam - planlanan - teslim - onayli + yenidenToplam - fireHazir - iadeHazir);
+        var hazir = Math.Max(0, onayli - yenidenToplam - (hurda - fireHazir) - (iadeToplam - iadeHazir) - sevk);
         var kalan = Math.Max(0, toplam - sevk - sevkIade - hurda);
-        var iadeBekleyen = Math.Max(0, iadeTurl - sevkIade);
+        var iadeBekleyen = Math.Max(0, iadeToplam - sevkIade);
         var kalemDurum = toplam > 0 && kalan == 0 ? "teslim"
-            : bekleyen > 0 && yeniTurl > 0 ? "yeniden_islem"
+            : bekleyen > 0 && yenidenToplam > 0 ? "yeniden_islem"
             : teslim > 0 ? "kalitede"
             : durum["islemde"] > 0 ? "islemde"
             : planlanan > 0 ? "planlandi"
@@ -177,8 +177,8 @@ public static partial class Kh
         app.Db.Guncelle("kabul_kalem", new Kayit
         {
             ["planli_adet"] = planlanan, ["islenen_adet"] = teslim + onayli,
-            ["onayli_adet"] = onayli, ["yeniden_adet"] = yeniTurl, ["fire_adet"] = hurda,
-            ["iade_adet"] = iadeTurl, ["sevk_adet"] = sevk + sevkIade, ["sevk_iade_adet"] = sevkIade,
+            ["onayli_adet"] = onayli, ["yeniden_adet"] = yenidenToplam, ["fire_adet"] = hurda,
+            ["iade_adet"] = iadeToplam, ["sevk_adet"] = sevk + sevkIade, ["sevk_iade_adet"] = sevkIade,
             ["hazir_adet"] = hazir,
             ["bekleyen_adet"] = bekleyen,
             ["kalan_adet"] = kalan,

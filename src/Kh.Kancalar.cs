@@ -17,17 +17,17 @@ public static partial class Kh {
         var esleme = yazilacak
             ? app.Db.KolonTam("SELECT `sevk_kalem_id` FROM `fatura_kalem` WHERE `fatura_id` = ?", id).Where(x => x != 0).Distinct().ToList()
             : new List<long>();
-        var eski = new List<long>();
+        var sevkler = new List<long>();
         foreach (var r in app.Db.Satirlar("SELECT `id`, `sevk_id` FROM `sevk_kalem` WHERE `fatura_id` = ?", id)) {
             if (esleme.Contains(r.Id)) continue;
             app.Db.Guncelle("sevk_kalem", new Kayit { ["fatura_id"] = null, ["faturalandi"] = 0 }, r.Id);
-            eski.Add(r.Tam("sevk_id"));
+            sevkler.Add(r.Tam("sevk_id"));
         }
         foreach (var sk in esleme) {
             app.Db.Guncelle("sevk_kalem", new Kayit { ["fatura_id"] = id, ["faturalandi"] = faturali ? 1 : 0 }, sk);
-            eski.Add(app.Db.DegerTam("SELECT `sevk_id` FROM `sevk_kalem` WHERE `id` = ?", sk));
+            sevkler.Add(app.Db.DegerTam("SELECT `sevk_id` FROM `sevk_kalem` WHERE `id` = ?", sk));
         }
-        foreach (var sevk in eski.Where(x => x != 0).Distinct()) SevkDurumYenile(app, sevk);
+        foreach (var sevk in sevkler.Where(x => x != 0).Distinct()) SevkDurumYenile(app, sevk);
         FaturaTahsilYenile(app, id);
     }
 
@@ -38,9 +38,9 @@ public static partial class Kh {
             throw new Hata("Kesilmiş fatura silinemez; durumunu \"İptal\" yapın.");
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `tahsilat` WHERE `fatura_id` = ?", f.Id) > 0)
             return;
-        var eski = app.Db.KolonTam("SELECT DISTINCT `sevk_id` FROM `sevk_kalem` WHERE `fatura_id` = ?", f.Id);
+        var sevkler = app.Db.KolonTam("SELECT DISTINCT `sevk_id` FROM `sevk_kalem` WHERE `fatura_id` = ?", f.Id);
         app.Db.Sorgu("UPDATE `sevk_kalem` SET `fatura_id` = NULL, `faturalandi` = 0 WHERE `fatura_id` = ?", f.Id);
-        foreach (var sevk in eski) SevkDurumYenile(app, sevk);
+        foreach (var sevk in sevkler) SevkDurumYenile(app, sevk);
     }
 
     /// <summary>Faturanın tahsil edilen/kalan tutarı tahsilatlardan yeniden hesaplanır; durum
@@ -74,9 +74,9 @@ public static partial class Kh {
         return t;
     }
     public static void TahsilatSonra(Kayit t, Uygulama app) {
-        var fatlar = new List<long> { t.Tam("fatura_id") };
-        fatlar.AddRange(Bellek($"th_{t.Id}", null));
-        foreach (var fi in fatlar.Distinct()) if (fi != 0) FaturaTahsilYenile(app, fi);
+        var faturalar = new List<long> { t.Tam("fatura_id") };
+        faturalar.AddRange(Bellek($"th_{t.Id}", null));
+        foreach (var faturaId in faturalar.Distinct()) if (faturaId != 0) FaturaTahsilYenile(app, faturaId);
     }
     public static void TahsilatSilSonra(Kayit t, Uygulama app) {
         if (!t.Bos("fatura_id")) FaturaTahsilYenile(app, t.Tam("fatura_id"));
@@ -134,7 +134,7 @@ public static partial class Kh {
     /// (boşsa sektör ayarından), son depolama tarihi ve beyan yılı; tehlikeli atık tesliminde
     /// zorunlu alanlar denetlenir.</summary>
     public static Kayit AtikOnce(Kayit a, Uygulama app) {
-        var tehlikeli = Atik.TryGetValue(a.Metin("atik_kodu"), out var atik) && atik.Item1.Contains('*');
+        var tehlikeli = Atik.TryGetValue(a.Metin("atik_kodu"), out var atik) && atik.Kodu.Contains('*');
         a["tehlikeli"] = tehlikeli ? 1L : 0L;
         if (a.Tam("azami_depolama_gun") <= 0) a["azami_depolama_gun"] = app.SektorAyarTam("atik_azami_gun", 180);
         // son depolama tarihi: depoya giriş (yoksa oluşma) tarihinden

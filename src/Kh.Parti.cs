@@ -34,9 +34,9 @@ public static partial class Kh {
         }
         List<string> uygun = ekipman == null ? new() : ekipman.Metin("uygun_islemler").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
         var turler = new List<string>();
-        var ralllar = new List<string>();
+        var rallar = new List<string>();
         var kalemAdet = new Dictionary<long, long>();
-        long topAdet = 0, asKiList = 0;
+        long topAdet = 0, askiToplam = 0;
         decimal topKg = 0, topM2 = 0, giris = 0;
         var kalinliklar = new List<(decimal M2, decimal Hedef)>();
         Kayit? ilk = null;
@@ -48,13 +48,13 @@ public static partial class Kh {
             if (ka == null) { if (degisti) throw new Hata("Parti kalemi için geçerli bir barkodlu kabul kalemi seçin."); continue; }
             ilk ??= ka;
             long adet = Math.Max(0, pk.Tam("adet"));
-            Kayit? hi = !ka.Bos("hizmet_id") ? app.Bul("hizmet", ka.Tam("hizmet_id")) : null;
-            string tur = Mt(hi, "islem_turu");
+            Kayit? hizmet = !ka.Bos("hizmet_id") ? app.Bul("hizmet", ka.Tam("hizmet_id")) : null;
+            string tur = Mt(hizmet, "islem_turu");
             if (tur == "") tur = "diger";
             if (!turler.Contains(tur)) turler.Add(tur);
             if (tur is "toz_boya" or "yas_boya") {
                 string ral = RalNorm(ka["ral_kodu"]);
-                if (!ralllar.Contains(ral)) ralllar.Add(ral);
+                if (!rallar.Contains(ral)) rallar.Add(ral);
             }
             if (degisti && durum != "iptal") {
                 if (uygun.Count > 0 && !uygun.Contains(tur))
@@ -68,10 +68,10 @@ public static partial class Kh {
             topAdet += adet; topKg += kgK; topM2 += m2K;
             giris += yeniIslem ? 0 : ka.Ondalik("tutar") * oran;
             long aski = Tam(!ka.Bos("parca_karti_id") ? app.Bul("parca_karti", ka.Tam("parca_karti_id")) : null, "aski_basina_adet");
-            asKiList += aski > 0 ? (long)Math.Ceiling((decimal)adet / aski) : 0;
+            askiToplam += aski > 0 ? (long)Math.Ceiling((decimal)adet / aski) : 0;
             if (tur == "toz_boya") {
                 decimal h = ka.Ondalik("hedef_kalinlik_um");
-                if (h == 0) h = Ond(hi, "hedef_min");
+                if (h == 0) h = Ond(hizmet, "hedef_min");
                 if (h == 0) h = 70;
                 kalinliklar.Add((m2K, h));
             }
@@ -79,7 +79,7 @@ public static partial class Kh {
         // Tek işlem türü / tek renk / stok denetimi (yalnızca kalem değiştiren kayıtta)
         if (degisti && durum != "iptal") {
             if (turler.Count > 1) throw new Hata("Bir partide yalnızca tek işlem türü olabilir (bulunan: " + string.Join(", ", turler.Select(t => Islem.GetValueOrDefault(t, t))) + ").");
-            if (ralllar.Count > 1) throw new Hata("Toz boya partisinde tek renk olur; aynı RAL, parlaklık ve dokudaki kalemleri birleştirin (bulunan: " + string.Join(", ", ralllar) + ").");
+            if (rallar.Count > 1) throw new Hata("Toz boya partisinde tek renk olur; aynı RAL, parlaklık ve dokudaki kalemleri birleştirin (bulunan: " + string.Join(", ", rallar) + ").");
             foreach (var (kalem, adet) in kalemAdet) {
                 Kayit kk = app.Bul("kabul_kalem", kalem)!;
                 long izinli = kk.Tam("bekleyen_adet") + (eskiDurum != "iptal" ? eskiAdet.GetValueOrDefault(kalem) : 0);   // bu parti iptalse geri alınır → o adet boşta sayılır
@@ -92,7 +92,7 @@ public static partial class Kh {
         if (KgBazli.Contains(tb) && ekipman != null && ekipman.Ondalik("max_sarj_kg") > 0 && topKg > ekipman.Ondalik("max_sarj_kg") && degisti && durum != "iptal")
             throw new Hata("Şarj ağırlığı " + Tr.SayiBicim(topKg, 0) + " kg; " + ekipman.Metin("ad") + " kapasitesi " + Tr.SayiBicim(ekipman["max_sarj_kg"], 0) + " kg. Partiyi bölün.");
         // Toz boya partisinin kendi rengi/malzemesi (tüketildiğinde stoktan düşülür)
-        if (ralllar.Count > 0 && k.Bos("ral_kodu")) k["ral_kodu"] = ilk?.MetinVeyaNull("ral_kodu") ?? ralllar[0];
+        if (rallar.Count > 0 && k.Bos("ral_kodu")) k["ral_kodu"] = ilk?.MetinVeyaNull("ral_kodu") ?? rallar[0];
         long cari = 0;
         if (ilk != null) cari = app.Db.DegerTam("SELECT `cari_id` FROM `kabul` WHERE `id` = ?", ilk.Tam("kabul_id"));
         if (tb == "toz_boya" && k.Bos("malzeme_id"))
@@ -100,7 +100,7 @@ public static partial class Kh {
         Kayit? tozMlz = !k.Bos("malzeme_id") ? app.Bul("malzeme", k.Tam("malzeme_id")) : null;
 
         k["toplam_adet"] = topAdet; k["toplam_kg"] = Yuvarla(topKg, 2); k["toplam_m2"] = Yuvarla(topM2, 3);
-        if (k.Tam("aski_sayisi") <= 0 && asKiList > 0) k["aski_sayisi"] = asKiList;
+        if (k.Tam("aski_sayisi") <= 0 && askiToplam > 0) k["aski_sayisi"] = askiToplam;
         k["doluluk_yuzde"] = null;
         if (ekipman != null) {
             if (KgBazli.Contains(tb) && ekipman.Ondalik("max_sarj_kg") > 0) k["doluluk_yuzde"] = Yuvarla(topKg / ekipman.Ondalik("max_sarj_kg") * 100, 1);

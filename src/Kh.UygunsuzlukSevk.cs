@@ -95,8 +95,8 @@ namespace KaplamaHanePro
                 decimal oran = kalem.Tam("adet") > 0 ? (decimal)adet / kalem.Tam("adet") : 0m;
                 decimal kgFull = kalem.Ondalik("kg") * oran;
                 decimal cikisKgFull = kalem.Ondalik("cikis_kg") * oran;
-                bool ffCikis = Mt(hizmet, "fatura_agirligi") == "cikis_kg";
-                decimal kg = k.Ondalik("kg") != 0 ? k.Ondalik("kg") : (ffCikis && cikisKgFull > 0 ? cikisKgFull : kgFull);
+                bool cikisKg = Mt(hizmet, "fatura_agirligi") == "cikis_kg";
+                decimal kg = k.Ondalik("kg") != 0 ? k.Ondalik("kg") : (cikisKg && cikisKgFull > 0 ? cikisKgFull : kgFull);
                 decimal m2 = kalem.Ondalik("m2") * oran;
                 decimal metre = kalem.Ondalik("metre") * oran;
                 string birim = kalem.Metin("fiyat_birimi");
@@ -109,41 +109,41 @@ namespace KaplamaHanePro
                     case "adet": miktar = adet; break;
                     case "metre": miktar = metre; break;
                     default: // kg
-                        miktar = ffCikis
+                        miktar = cikisKg
                             ? (cikisKgFull > 0 ? cikisKgFull
                                                : kgFull * (1 + Ond(hizmet, "varsayilan_cinko_alim_yuzde", 6) / 100))
                             : kgFull;
                         break;
                 }
-                if (birim == "kg" && ffCikis && cikisKgFull <= 0)
+                if (birim == "kg" && cikisKg && cikisKgFull <= 0)
                     tahmini = true;
-                bool aktifRaw = (k.MetinVeyaNull("islem_durumu") ?? "islenmis") != "iade";
+                bool aktif = (k.MetinVeyaNull("islem_durumu") ?? "islenmis") != "iade";
                 decimal fiyat = k.Ondalik("birim_fiyat") != 0 ? k.Ondalik("birim_fiyat") : kalem.Ondalik("efektif_fiyat");
-                decimal maskeleme = aktifRaw && !kalem.Bos("maskeleme")
+                decimal maskeleme = aktif && !kalem.Bos("maskeleme")
                     ? adet * Ond(hizmet, "maskeleme_ucreti_adet", 0) : 0;
                 decimal ekTutar = k.Ondalik("ek_tutar");
-                decimal tutar = aktifRaw
+                decimal tutar = aktif
                     ? Yuvarla(miktar * fiyat, 2) + maskeleme + ekTutar
                     : ekTutar;
                 string aciklama = ((Mt(hizmet, "hizmet_adi") + " " + kalem.Metin("ral_kodu")).Trim()
                     + " · " + kalem.Metin("parca_tanimi")
                     + " · " + Mt(kabul, "kabul_no")
                     + (kabul != null && !kabul.Bos("musteri_irsaliye_no") ? " · Müşteri irs. " + kabul.Metin("musteri_irsaliye_no") : string.Empty)
-                    + (!aktifRaw ? " · işlenmeden / kusurlu iade" : string.Empty)
+                    + (!aktif ? " · işlenmeden / kusurlu iade" : string.Empty)
                     + (tahmini ? " · tahmini ağırlık" : string.Empty));
                 sonuc.Add(new SevkHesap
                 {
                     Kg = Yuvarla(kg, 2),
                     M2 = Yuvarla(m2, 3),
                     Metre = Yuvarla(metre, 2),
-                    FaturalanacakMiktar = Yuvarla(aktifRaw ? miktar : 0m, 3),
+                    FaturalanacakMiktar = Yuvarla(aktif ? miktar : 0m, 3),
                     Birim = birim,
                     BirimFiyat = Yuvarla(fiyat, 2),
                     Tutar = Yuvarla(tutar, 2),
                     MinBedelFarki = 0m,
                     Aciklama = Tr.Kisalt(aciklama, 250)
                 });
-                if (aktifRaw && hizmet != null && hizmet.Ondalik("min_is_bedeli") > 0)
+                if (aktif && hizmet != null && hizmet.Ondalik("min_is_bedeli") > 0)
                 {
                     string anahtar = kalem.Tam("kabul_id") + "|" + hizmet.Id;
                     if (!gruplar.TryGetValue(anahtar, out var grup))

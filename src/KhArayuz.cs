@@ -108,13 +108,13 @@ public static object CariDetay(Kayit k, Uygulama app)
 						oran >= 90 ? "kirmizi" : "yesil"));
 				}
 			}
-			Button muta = Ui.Buton("Müşteri malı mutabakatı", "ikincil", "terazi",
+			Button mutabakat = Ui.Buton("Müşteri malı mutabakatı", "ikincil", "terazi",
 				() => Gezgin.Rapor("mutabakat", new { cari = id }));
 			Button? wa = WhatsappButon("WhatsApp", Kh.CariTelefon(k),
 				"Merhaba " + Kh.CariKisaAd(k) + ", ", "hayalet");
 			return Bolum("Özet", Ui.Dikey(10,
 				Ui.Izgara(o, sutun: 2, yatay: 10),
-				Satir(muta, wa)));
+				Satir(mutabakat, wa)));
 		}
 public static object KabulDetay(Kayit k, Uygulama app)
 		{
@@ -143,7 +143,7 @@ public static object KabulDetay(Kayit k, Uygulama app)
 			TabloGorunumu tablo = Tablo(s, satirlar, dokunma: null, bosIleti: "Kalem yok",
 				sayfalansin: true);
 			long toplam = kalemler.Sum(r => r.Tam("adet"));
-			var toz = Ui.Ipucu(
+			var ozet = Ui.Ipucu(
 				"Toplam " + Tr.SayiBicim(toplam, 0) + " adet · "
 				+ Tr.SayiBicim(k["kalem_toplam_kg"], 0) + " kg · "
 				+ Tr.SayiBicim(k["toplam_m2"], 1) + " m²"
@@ -159,14 +159,14 @@ public static object KabulDetay(Kayit k, Uygulama app)
 					+ Tr.TarihBicim(k["termin_tarihi"]) + ". " + app.Ayar("firma_adi", "");
 				wa = WhatsappButon("WhatsApp: malınız teslim alındı", Kh.CariTelefon(cari), msj);
 			}
-			return Bolum("Kalem takibi (barkod bazında)", Ui.Dikey(10, tablo, toz, Satir(wa,
+			return Bolum("Kalem takibi (barkod bazında)", Ui.Dikey(10, tablo, ozet, Satir(wa,
 				Ui.Buton("Kabul fişi", "hayalet", "yazdir", () => Gezgin.Yazdir("kabul", k.Id, "kabul-fisi")),
 				Ui.Buton("Barkod etiketleri", "hayalet", "etiket",
 					() => Gezgin.Yazdir("kabul", k.Id, "barkod-etiketleri")))));
 		}
 public static object PartiDetay(Kayit k, Uygulama app)
 		{
-			const int yl = 3, ym = 12;
+			const int cinkoAlt = 3, cinkoUst = 12;
 			List<UIElement> o =
 			[
 				Ui.Istatistik("Yük", Tr.SayiBicim(k["toplam_adet"], 0) + " adet", "katman", "mavi",
@@ -191,7 +191,7 @@ public static object PartiDetay(Kayit k, Uygulama app)
 				decimal? zn = k.OndalikVeyaNull("cinko_alim_yuzde");
 				bool cikis = k.Ondalik("cikis_kg_tartim") > 0;
 				o.Add(Ui.Istatistik("Çinko alımı", zn is not null && cikis ? "%" + Tr.SayiBicim(zn, 1) : "—",
-					"olcu", zn is not null && cikis && (zn < yl || zn > ym) ? "kirmizi" : "yesil",
+					"olcu", zn is not null && cikis && (zn < cinkoAlt || zn > cinkoUst) ? "kirmizi" : "yesil",
 					Tr.SayiBicim(k["cinko_alim_kg"], 0) + " kg"));
 			}
 			bool mal = Kh.MaliyetGorur(app) && k["toplam_maliyet"] is not null;

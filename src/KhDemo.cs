@@ -17,7 +17,7 @@ public static class KhDemo
 
     private static readonly System.Globalization.CultureInfo Inv =
         System.Globalization.CultureInfo.InvariantCulture;
-    private static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
+    private static readonly KaydetSecenek Sessiz = KaydetSecenek.SessizSecenek;
 
     // Bugünden ±g gün.
     private static string Tarih(int g)
@@ -36,13 +36,13 @@ public static class KhDemo
     }
 
     // kalınlık okuma metni ("A1: 100 105 98"; satır = alan, sütun = okuma).
-    private static string Okuma(int alan, int avq, int min, int max)
+    private static string Okuma(int alan, int okumaSayisi, int min, int max)
     {
         var satirlar = new List<string>();
         for (int no = 1; no <= alan; no++)
         {
             var sutun = new List<string>();
-            for (int a = 0; a < avq; a++) sutun.Add(Demo.Sayi(min, max).ToString(Inv));
+            for (int a = 0; a < okumaSayisi; a++) sutun.Add(Demo.Sayi(min, max).ToString(Inv));
             satirlar.Add("A" + no + ": " + string.Join(" ", sutun));
         }
         return string.Join("\n", satirlar);
@@ -83,9 +83,9 @@ public static class KhDemo
         long Cari(Kayit v) => app.Kaydet("cari", Arti(v, new Kayit
         {
             ["vkn_tckn"] = Demo.Vkn(), ["telefon"] = Demo.Telefon(), ["il"] = "Bursa", ["aktif"] = 1
-        }), null, null, S);
+        }), null, null, Sessiz);
 
-        var ucak = Cari(new Kayit
+        var uludag = Cari(new Kayit
         {
             ["unvan"] = "Uludağ Çelik Konstrüksiyon A.Ş.", ["kisa_ad"] = "Uludağ Çelik", ["cari_tipi"] = "musteri",
             ["ilce"] = "Nilüfer", ["vergi_dairesi"] = "Nilüfer", ["yetkili"] = "Kemal Ersoy", ["risk_limiti"] = 450000,
@@ -154,7 +154,7 @@ public static class KhDemo
         });
 
         // ---------------- ekipman ----------------
-        long Ekipman(Kayit v) => app.Kaydet("ekipman", Arti(v, new Kayit { ["durum"] = "aktif" }), null, null, S);
+        long Ekipman(Kayit v) => app.Kaydet("ekipman", Arti(v, new Kayit { ["durum"] = "aktif" }), null, null, Sessiz);
 
         var hatTozKonv = Ekipman(new Kayit
         {
@@ -217,7 +217,7 @@ public static class KhDemo
         });
 
         // ---------------- hizmetler + fiyat listesi ----------------
-        long Hizmet(Kayit v) => app.Kaydet("hizmet", Arti(v, new Kayit { ["aktif"] = 1 }), null, null, S);
+        long Hizmet(Kayit v) => app.Kaydet("hizmet", Arti(v, new Kayit { ["aktif"] = 1 }), null, null, Sessiz);
 
         var hTozBeton = Hizmet(new Kayit
         {
@@ -267,7 +267,7 @@ public static class KhDemo
             {
                 ["hizmet_id"] = h, ["cari_id"] = cari, ["birim"] = birim, ["ral_grubu"] = rg,
                 ["min_miktar"] = min, ["birim_fiyat"] = fiyat, ["gecerlilik_baslangic"] = yilBasi
-            }, null, null, S);
+            }, null, null, Sessiz);
         Fiyat(hTozBeton, "m2", 95m);
         Fiyat(hTozBeton, "m2", 88m, 100);
         Fiyat(hTozBeton, "m2", 80m, 500);
@@ -279,7 +279,7 @@ public static class KhDemo
         Fiyat(hGalvaniz, "kg", 32m);
         Fiyat(hGalvaniz, "kg", 29m, 5000);
         Fiyat(hGalvaniz, "kg", 27m, 20000);
-        Fiyat(hGalvaniz, "kg", 26.5m, 0, ucak);
+        Fiyat(hGalvaniz, "kg", 26.5m, 0, uludag);
         Fiyat(hKumlama, "m2", 75m);
         Fiyat(hEloksal, "m2", 140m);
         Fiyat(hEloksal, "m2", 125m, 100);
@@ -289,20 +289,20 @@ public static class KhDemo
             ["hizmet_id"] = hGalvaniz, ["cari_id"] = ges, ["birim"] = "kg", ["ral_grubu"] = "hepsi", ["min_miktar"] = 0,
             ["birim_fiyat"] = 28, ["gecerlilik_baslangic"] = Tarih(-180), ["gecerlilik_bitis"] = Tarih(20),
             ["aciklama"] = "GES projesi sözleşme fiyatı"
-        }, null, null, S);
+        }, null, null, Sessiz);
 
         // ---------------- parça kartları ----------------
-        long Karti(Kayit v) => app.Kaydet("parca_karti", Arti(v, new Kayit { ["aktif"] = 1 }), null, null, S);
+        long Karti(Kayit v) => app.Kaydet("parca_karti", Arti(v, new Kayit { ["aktif"] = 1 }), null, null, Sessiz);
 
         var karti1 = Karti(new Kayit
         {
-            ["cari_id"] = ucak, ["parca_adi"] = "HEA 200 kolon 6 m", ["musteri_parca_kodu"] = "UC-K200",
+            ["cari_id"] = uludag, ["parca_adi"] = "HEA 200 kolon 6 m", ["musteri_parca_kodu"] = "UC-K200",
             ["malzeme_cinsi"] = "celik", ["geometri"] = "profil_boru", ["kalinlik_mm"] = 10, ["cevre_mm"] = 1136,
             ["boy_mm"] = 6000, ["birim_kg"] = 254
         });
         var karti2 = Karti(new Kayit
         {
-            ["cari_id"] = ucak, ["parca_adi"] = "Bağlantı plakası 10 mm", ["musteri_parca_kodu"] = "UC-BP10",
+            ["cari_id"] = uludag, ["parca_adi"] = "Bağlantı plakası 10 mm", ["musteri_parca_kodu"] = "UC-BP10",
             ["malzeme_cinsi"] = "celik", ["geometri"] = "sac", ["kalinlik_mm"] = 10, ["birim_kg"] = 3.2m
         });
         var karti3 = Karti(new Kayit
@@ -357,7 +357,7 @@ public static class KhDemo
 
         // ---------------- malzemeler (toz boya, emanet toz, kimyasal, çinko) ----------------
         long Malzeme(Kayit v) => app.Kaydet("malzeme", Arti(v, new Kayit { ["aktif"] = 1, ["birim"] = "kg" }),
-            null, null, S);
+            null, null, Sessiz);
         long Toz(string ral, string ad, decimal kritik, Kayit ek = null) => Malzeme(Arti(ek ?? new Kayit(), new Kayit
         {
             ["malzeme_adi"] = ad, ["tur"] = "toz_boya", ["ral_kodu"] = ral, ["tedarikci_id"] = tozcu,
@@ -393,7 +393,7 @@ public static class KhDemo
                 ["tarih"] = Zaman(g, "10:00:00"), ["malzeme_id"] = m, ["hareket_turu"] = tur, ["miktar"] = miktar,
                 ["birim_maliyet"] = fiyat, ["cari_id"] = cari,
                 ["belge_no"] = tur == "alis" ? "ATB2026" + Demo.Sayi(100000, 999999).ToString(Inv) : null
-            }, null, null, S);
+            }, null, null, Sessiz);
 
         Stok(tozBeyaz, 400, 185, -60, "alis", tozcu);
         Stok(tozAntrasit, 250, 210, -60, "alis", tozcu);
@@ -422,7 +422,7 @@ public static class KhDemo
                 ["cari_id"] = cariId, ["kabul_tarihi"] = Zaman(g, saat),
                 ["musteri_irsaliye_no"] = "A" + Demo.Sayi(100000, 999999).ToString(Inv),
                 ["oncelik"] = "normal", ["teslim_eden"] = Demo.AdSoyad(), ["plaka"] = Demo.Plaka("16")
-            }), null, kalemler, S);
+            }), null, kalemler, Sessiz);
             var ids = app.Kalemler("kabul", id).Select(r => r.Id).ToList();
             return (id, ids);
         }
@@ -434,7 +434,7 @@ public static class KhDemo
             return app.Kaydet("parti", Arti(ek ?? new Kayit(), new Kayit
             {
                 ["ekipman_id"] = hat, ["plan_tarihi"] = Tarih(g), ["durum"] = "planlandi"
-            }), null, p, S);
+            }), null, p, Sessiz);
         }
 
         // parti başlangıç/bitiş zamanı ve işlem türüne göre sarf/enerji değerleri
@@ -479,11 +479,11 @@ public static class KhDemo
                 d["onay_zamani"] = Cevir.Tarih(bit)!.Value.AddHours(3)
                     .ToString("yyyy-MM-dd HH:mm:ss", Inv);
             }
-            app.Kaydet("parti", Arti(ek ?? new Kayit(), d), pid, null, S);
+            app.Kaydet("parti", Arti(ek ?? new Kayit(), d), pid, null, Sessiz);
         }
 
         long Olcum(Kayit v)
-            => app.Kaydet("olcum", Arti(v, new Kayit { ["cihaz_id"] = ko1 }), null, null, S);
+            => app.Kaydet("olcum", Arti(v, new Kayit { ["cihaz_id"] = ko1 }), null, null, Sessiz);
 
         // hazır adedi olan kalemleri sevk eder; hazır kalem yoksa sevk oluşmaz
         long? Sevk(long cariId, int g, List<long> kalemIds, Kayit ek = null)
@@ -502,7 +502,7 @@ public static class KhDemo
                 ["cari_id"] = cariId, ["sevk_tarihi"] = Zaman(g, "16:30:00"), ["plaka"] = Demo.Plaka("16"),
                 ["sofor"] = Demo.AdSoyad(), ["teslim_alan"] = Demo.AdSoyad(),
                 ["e_irsaliye_no"] = "DKS2026" + Demo.Sayi(100000000, 999999999).ToString(Inv)
-            }), null, k, S);
+            }), null, k, Sessiz);
         }
 
         // cari için fatura taslağı oluşturur; kes ise fatura no ve ETTN ile kesilmiş sayılır
@@ -526,12 +526,12 @@ public static class KhDemo
                     veri3.ToString("x3", Inv) + "-a" + veri4.ToString("x3", Inv) + "-" +
                     veri5.ToString("x12", Inv);
             }
-            app.Kaydet("fatura", d, fid, null, S);
+            app.Kaydet("fatura", d, fid, null, Sessiz);
             return fid;
         }
 
         // ---------------- kabuller ----------------
-        var k1 = Kabul(ucak, -38, new[]
+        var k1 = Kabul(uludag, -38, new[]
         {
             KalemSarti(hGalvaniz, karti1, "HEA 200 kolon 6 m", 12,
                 new Kayit { ["malzeme_cinsi"] = "celik", ["hasar"] = "pasli" }),
@@ -591,7 +591,7 @@ public static class KhDemo
             ["kaynak"] = "musteri_kaynakli", ["kabul_kalem_id"] = k5.kalemIds[0], ["hata_turu"] = "kabul_hasari",
             ["adet"] = 2, ["karar"] = "sartli_kabul",
             ["aciklama"] = "İki çamurlukta kenar ezik; müşteri telefonla bilgilendirildi, olduğu gibi boyanması onaylandı.",
-            ["durum"] = "kapandi" }, null, null, S);
+            ["durum"] = "kapandi" }, null, null, Sessiz);
         var p5 = Parti(kumlama, -25, new[] { (k5.kalemIds[1], 8L, 1) }, new Kayit { ["sira"] = 1 });
         Tamamla(p5, -25, "tamamlandi");
         var p6 = Parti(hatTozKabin, -24, new[] { (k5.kalemIds[0], 60L, 1) }, new Kayit { ["sira"] = 1 });
@@ -603,32 +603,32 @@ public static class KhDemo
             ["notlar"] = "Sa 2½ görsel karşılaştırma, pürüzlülük orta (G)." });
 
         // ---------------- sevkler, faturalar, tahsilatlar ----------------
-        var sevk1 = Sevk(ucak, -34, k1.kalemIds, new Kayit { ["cikis_kantar_kg"] = 3930 });
+        var sevk1 = Sevk(uludag, -34, k1.kalemIds, new Kayit { ["cikis_kantar_kg"] = 3930 });
         Sevk(akin, -32, k2.kalemIds);
         Sevk(otomotiv, -27, k3.kalemIds);
         Sevk(ege, -24, k4.kalemIds);
         int ayBasi = -(Saat.Bugun.Day - 1);
         Sevk(tarim, Math.Max(-22, ayBasi), k5.kalemIds);
-        var f1 = Fatura(ucak, -33, true);
+        var f1 = Fatura(uludag, -33, true);
         var f2 = Fatura(akin, -31, true);
         Fatura(otomotiv, -27, true);
         Fatura(ege, -23, false);
         if (f1.HasValue)
         {
             var fat = app.Bul("fatura", f1.Value);
-            app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tarih(-12), ["cari_id"] = ucak, ["fatura_id"] = f1,
+            app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tarih(-12), ["cari_id"] = uludag, ["fatura_id"] = f1,
                 ["tutar"] = fat.Ondalik("genel_toplam"), ["yontem"] = "havale_eft", ["banka"] = "Ziraat Bankası",
-                ["aciklama"] = "Fatura ödemesi" }, null, null, S);
+                ["aciklama"] = "Fatura ödemesi" }, null, null, Sessiz);
         }
         if (f2.HasValue)
         {
             var fat = app.Bul("fatura", f2.Value);
             app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tarih(-5), ["cari_id"] = akin, ["fatura_id"] = f2,
                 ["tutar"] = Kh.Yuvarla(fat.Ondalik("genel_toplam") / 2, 2), ["yontem"] = "cek",
-                ["vade_tarihi"] = Tarih(5), ["cek_no"] = "0048813", ["banka"] = "Halkbank İnegöl" }, null, null, S);
+                ["vade_tarihi"] = Tarih(5), ["cek_no"] = "0048813", ["banka"] = "Halkbank İnegöl" }, null, null, Sessiz);
         }
         app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tarih(-40), ["cari_id"] = kardes, ["tutar"] = 2500,
-            ["yontem"] = "nakit", ["aciklama"] = "Önceki iş — avans" }, null, null, S);
+            ["yontem"] = "nakit", ["aciklama"] = "Önceki iş — avans" }, null, null, Sessiz);
 
         // ---------------- son günlerin işleri ----------------
         var k6 = Kabul(ges, -12, new[]
@@ -642,7 +642,7 @@ public static class KhDemo
         app.Kaydet("uygunsuzluk", new Kayit { ["tarih"] = Tarih(-10), ["asama"] = "kalite", ["kaynak"] = "atolye_kaynakli",
             ["parti_id"] = p7, ["kabul_kalem_id"] = k6.kalemIds[0], ["hata_turu"] = "cinko_akintisi",
             ["adet"] = 4, ["karar"] = "sartli_kabul", ["aciklama"] = "Uç kısımlarda çinko damlası; taşlanarak düzeltildi.",
-            ["durum"] = "kapandi" }, null, null, S);
+            ["durum"] = "kapandi" }, null, null, Sessiz);
         app.Db.Guncelle("kabul", new Kayit { ["hazir_bildirimi"] = Zaman(-9, "10:15:00") }, k6.id);
 
         var k7 = Kabul(yildizRaf, -10, new[]
@@ -674,7 +674,7 @@ public static class KhDemo
             ["parti_id"] = p10, ["kabul_kalem_id"] = k8.kalemIds[0], ["hata_turu"] = "carpilma",
             ["adet"] = 1, ["karar"] = "hurda",
             ["aciklama"] = "Askıdan düşen parça eğildi; müşteriye bilgi verildi, bedeli düşülecek.",
-            ["durum"] = "acik" }, null, null, S);
+            ["durum"] = "acik" }, null, null, Sessiz);
         app.Db.Guncelle("kabul", new Kayit { ["hazir_bildirimi"] = Zaman(-5, "09:40:00") }, k8.id);
 
         var k9 = Kabul(otomotiv, -4, new[]
@@ -686,7 +686,7 @@ public static class KhDemo
         Tamamla(Parti(hatTozKonv, -3, new[] { (k9.kalemIds[0], 800L, 1) }, new Kayit { ["sira"] = 1 }),
             -3, "kalite_bekliyor");
 
-        var k10 = Kabul(ucak, -3, new[]
+        var k10 = Kabul(uludag, -3, new[]
         {
             KalemSarti(hGalvaniz, karti1, "HEA 200 kolon 6 m", 8, new Kayit { ["malzeme_cinsi"] = "celik" })
         }, new Kayit { ["oncelik"] = "acil" });
@@ -710,7 +710,7 @@ public static class KhDemo
             ["adet"] = 6, ["karar"] = "yeniden_islem",
             ["aciklama"] = "Altı çamurlukta iç kenar 50 µm altında; ikinci kat uygulanacak.",
             ["kok_neden"] = "Askı açısı nedeniyle Faraday kafesi etkisi.",
-            ["duzeltici_faaliyet"] = "Askı aparatı 30° döndürüldü.", ["durum"] = "acik" }, null, null, S);
+            ["duzeltici_faaliyet"] = "Askı aparatı 30° döndürüldü.", ["durum"] = "acik" }, null, null, Sessiz);
         Olcum(new Kayit { ["olcum_tarihi"] = Zaman(-3, "11:30:00"), ["parti_id"] = p12, ["okumalar"] = Okuma(4, 5, 70, 96),
             ["notlar"] = "Kusurlu 6 adet ayrıldıktan sonra kalan 34 adet ölçüldü." });
 
@@ -756,7 +756,7 @@ public static class KhDemo
                 { ["m2"] = 12, ["kg"] = 210, ["malzeme_cinsi"] = "celik", ["hasar"] = "eski_boyali" })
         });
         var p13 = Parti(kumlama, 0, new[] { (k15.kalemIds[0], 100L, 1) }, new Kayit { ["sira"] = 1 });
-        app.Kaydet("parti", new Kayit { ["durum"] = "islemde", ["baslangic"] = Zaman(0, "08:15:00") }, p13, null, S);
+        app.Kaydet("parti", new Kayit { ["durum"] = "islemde", ["baslangic"] = Zaman(0, "08:15:00") }, p13, null, Sessiz);
 
         Kabul(yildizRaf, -1, new[]
         {
@@ -767,15 +767,15 @@ public static class KhDemo
         // ---------------- sertifikalar ----------------
         app.Kaydet("sertifika", new Kayit { ["kabul_id"] = k1.id, ["sevk_id"] = sevk1,
             ["duzenleme_tarihi"] = Tarih(-34), ["sertifika_tipi"] = "tip_31", ["dil"] = "tr_en",
-            ["musteri_siparis_no"] = "PO-2026-0815", ["durum"] = "onaylandi" }, null, null, S);
+            ["musteri_siparis_no"] = "PO-2026-0815", ["durum"] = "onaylandi" }, null, null, Sessiz);
         app.Kaydet("sertifika", new Kayit { ["kabul_id"] = k3.id, ["duzenleme_tarihi"] = Tarih(-27),
             ["sertifika_tipi"] = "tip_22", ["dil"] = "tr", ["musteri_siparis_no"] = "BO-SAS-44120",
-            ["durum"] = "onaylandi" }, null, null, S);
+            ["durum"] = "onaylandi" }, null, null, Sessiz);
         app.Kaydet("sertifika", new Kayit { ["kabul_id"] = k11.id, ["duzenleme_tarihi"] = Tarih(-2),
-            ["sertifika_tipi"] = "tip_21", ["dil"] = "tr", ["durum"] = "taslak" }, null, null, S);
+            ["sertifika_tipi"] = "tip_21", ["dil"] = "tr", ["durum"] = "taslak" }, null, null, Sessiz);
 
         // ---------------- atıklar ----------------
-        void Atik(Kayit v) => app.Kaydet("atik", v, null, null, S);
+        void Atik(Kayit v) => app.Kaydet("atik", v, null, null, Sessiz);
         Atik(new Kayit { ["atik_kodu"] = "k110502", ["miktar_kg"] = 850, ["ekipman_id"] = kazan,
             ["olusma_tarihi"] = Tarih(-150), ["depo_giris_tarihi"] = Tarih(-150), ["durum"] = "depoda",
             ["aciklama"] = "Kazan yüzeyinden alınan çinko külü (big bag 3 adet)." });
@@ -809,7 +809,7 @@ public static class KhDemo
         var banyoFosfat = Ekipman(new Kayit { ["ad"] = "Nano seramik ön işlem banyosu", ["tur"] = "proses_banyosu",
             ["uygun_islemler"] = "toz_boya", ["marka_model"] = "Toz boya hattı 1 ön işlem tüneli" });
 
-        void Analiz(Kayit v) => app.Kaydet("banyo_analiz", v, null, null, S);
+        void Analiz(Kayit v) => app.Kaydet("banyo_analiz", v, null, null, Sessiz);
         Analiz(new Kayit { ["tarih"] = Zaman(-28, "08:10:00"), ["ekipman_id"] = banyoAsit, ["banyo"] = "asitleme",
             ["parametre"] = "demir", ["deger"] = 168, ["birim"] = "g/l", ["ust_limit"] = 150,
             ["islem"] = "banyo_degisimi", ["atik_kodu"] = "k110105", ["atik_miktar_kg"] = 1800,

@@ -7,7 +7,7 @@ namespace KaplamaHanePro;
 public static class KhTestler
 {
     /// <summary>Kodla kayıt için sessiz seçenek — testler ölçüm kaydı yapar; kayıt kapandı diye çöküp kalmamalı.</summary>
-    private static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
+    private static readonly KaydetSecenek Sessiz = KaydetSecenek.SessizSecenek;
 
     /// <summary>Testleri davranışa kaydeder; başarısız durumlar Dogrula üzerinden bildirilir.</summary>
     public static void Kaydet(Davranis d)
@@ -53,20 +53,20 @@ public static class KhTestler
             {
                 new Kayit { ["hizmet_id"] = hiz.Id, ["parca_tanimi"] = "Test A", ["adet"] = 20, ["m2"] = 4, ["ral_kodu"] = "RAL 9016" },
                 new Kayit { ["hizmet_id"] = hiz.Id, ["parca_tanimi"] = "Test B", ["adet"] = 20, ["m2"] = 4, ["ral_kodu"] = "RAL 9005 mat" },
-            }, S);
+            }, Sessiz);
             var kk = app.Kalemler("kabul", id);
             app.Dogrula(kk[0]["barkod"] is not null && kk[0].Metin("barkod").EndsWith("-01", StringComparison.Ordinal)
                         && kk[0].Metin("kalem_durum") == "bekliyor",
                 "Kalem barkodu ve \"plan bekliyor\" durumu oluşmalı");
             HataBekle(() => app.Kaydet("parti", new Kayit { ["ekipman_id"] = hat.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 20 }, new Kayit { ["kabul_kalem_id"] = kk[1].Id, ["adet"] = 20 } }, S),
+                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 20 }, new Kayit { ["kabul_kalem_id"] = kk[1].Id, ["adet"] = 20 } }, Sessiz),
                 "İki farklı RAL aynı partiye girmemeliydi");
             HataBekle(() => app.Kaydet("parti", new Kayit { ["ekipman_id"] = hat.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 25 } }, S),
+                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 25 } }, Sessiz),
                 "İşlenmemiş adetten fazlası partiye alınmamalıydı");
             // 12 adet partiye alınınca kalan 8 adet beklemede kalır.
             long pid = app.Kaydet("parti", new Kayit { ["ekipman_id"] = hat.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 12 } }, S);
+                new[] { new Kayit { ["kabul_kalem_id"] = kk[0].Id, ["adet"] = 12 } }, Sessiz);
             var k1 = app.Bul("kabul_kalem", kk[0].Id);
             app.Dogrula(k1.Tam("bekleyen_adet") == 8 && k1.Tam("planli_adet") == 12,
                 "Planlanan 12 adet bekleyenden düşmeli (bekleyen " + k1.Tam("bekleyen_adet") + ")");
@@ -79,10 +79,10 @@ public static class KhTestler
             app.Dogrula(kapi.Metin("kalem_durum") == "onay_bekliyor",
                 "Kapalı hacimli kalem \"onay bekliyor\" olmalı, bulunan: " + kapi.Metin("kalem_durum"));
             HataBekle(() => app.Kaydet("parti", new Kayit { ["ekipman_id"] = kazan.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kapi.Id, ["adet"] = 6 } }, S),
+                new[] { new Kayit { ["kabul_kalem_id"] = kapi.Id, ["adet"] = 6 } }, Sessiz),
                 "Kapalı hacimli parça partiye alınmamalıydı");
             HataBekle(() => app.Kaydet("parti", new Kayit { ["ekipman_id"] = kazan.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk[1].Id, ["adet"] = 5 } }, S),
+                new[] { new Kayit { ["kabul_kalem_id"] = kk[1].Id, ["adet"] = 5 } }, Sessiz),
                 "Toz boya kalemi galvaniz kazanına alınmamalıydı");
         });
 
@@ -95,13 +95,13 @@ public static class KhTestler
             long id = app.Kaydet("kabul", new Kayit { ["cari_id"] = gunes.Id, ["kabul_tarihi"] = Tr.Simdi() }, null, new[]
             {
                 new Kayit { ["hizmet_id"] = galvHizmet.Id, ["parca_tanimi"] = "Test direk", ["adet"] = 10, ["kg"] = 1000, ["kalinlik_mm"] = 5 },
-            }, S);
+            }, Sessiz);
             var kk = app.Kalemler("kabul", id)[0];
             // Tüm adetleri partiye sok.
             long pid = app.Kaydet("parti", new Kayit { ["ekipman_id"] = kazan.Id, ["plan_tarihi"] = Tr.Bugun() }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, S);
+                new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, Sessiz);
             // Giriş ve çıkış tartımı farkı çinko alımıdır: 1065 − 1000 = 65 kg (%6,5).
-            app.Kaydet("parti", new Kayit { ["durum"] = "kalite_bekliyor", ["giris_kg_tartim"] = 1000, ["cikis_kg_tartim"] = 1065 }, pid, null, S);
+            app.Kaydet("parti", new Kayit { ["durum"] = "kalite_bekliyor", ["giris_kg_tartim"] = 1000, ["cikis_kg_tartim"] = 1065 }, pid, null, Sessiz);
             var parti = app.Bul("parti", pid);
             app.Dogrula(Yakin(parti.Ondalik("cinko_alim_kg"), 65m, 0.01m) && Yakin(parti.Ondalik("cinko_alim_yuzde"), 6.5m, 0.01m),
                 "Çinko alımı 65 kg / %6,5 olmalı");
@@ -110,11 +110,11 @@ public static class KhTestler
                 "Çinko alımı stoktan düşmeli");
             // Ölçüm yokken sevk açılmak istenirse engellenir.
             HataBekle(() => app.Kaydet("sevk", new Kayit { ["cari_id"] = gunes.Id },
-                null, new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, S),
+                null, new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, Sessiz),
                 "Kalite onayı almamış iş sevk edilmemeliydi");
             // ISO 1461, 5 mm: ortalama sınırı 70, yerel sınır 55. Ortalamalar 75,8 ve 75,2 → uygun.
             long jid = app.Kaydet("olcum", new Kayit { ["parti_id"] = pid, ["standart"] = "ISO_1461",
-                ["okumalar"] = "A1: 72 75 80 78 74\nA2: 69 77 81 73 76" }, null, null, S);
+                ["okumalar"] = "A1: 72 75 80 78 74\nA2: 69 77 81 73 76" }, null, null, Sessiz);
             var o = app.Bul("olcum", jid);
             app.Dogrula(o.Metin("sonuc") == "uygun" && o.Ondalik("ortalama_min_sinir") == 70m,
                 "ISO 1461 ölçümü uygun ve ortalama sınırı 70 µm olmalı");
@@ -125,7 +125,7 @@ public static class KhTestler
                 "Kalem 10 adet hazır ve çıkış ağırlığı 1065 kg olmalı");
             // Sevk: çıkış tartımıyla (1.000 + 65 = 1.065 kg) × 28 ₺ faturalanır.
             long sid = app.Kaydet("sevk", new Kayit { ["cari_id"] = gunes.Id }, null,
-                new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, S);
+                new[] { new Kayit { ["kabul_kalem_id"] = kk.Id, ["adet"] = 10 } }, Sessiz);
             var sk = app.Kalemler("sevk", sid)[0];
             app.Dogrula(Yakin(sk.Ondalik("faturalanacak_miktar"), 1065m, 0.01m) && Yakin(sk.Ondalik("tutar"), 29820m, 0.01m),
                 "Galvaniz çıkış tartımıyla faturalanmalı: 1065 kg × 28 = 29.820, bulunan " + sk.Ondalik("tutar"));
@@ -146,23 +146,23 @@ public static class KhTestler
             long pid = app.Db.DegerTam("SELECT `parti_id` FROM `parti_kalem` WHERE `kabul_kalem_id` = ? ORDER BY `id` DESC LIMIT 1", kalem.Id);
             // Kalibrasyonu geçmiş cihazla ölçüm alınabilir, ancak o ölçüm sertifikaya giremez.
             long jid = app.Kaydet("olcum", new Kayit { ["parti_id"] = pid, ["cihaz_id"] = yedek.Id,
-                ["okumalar"] = "A1: 80 82 79 85 81" }, null, null, S);
+                ["okumalar"] = "A1: 80 82 79 85 81" }, null, null, Sessiz);
             app.Dogrula(app.Bul("olcum", jid).Tam("kalibrasyon_gecmis") == 1, "Kalibrasyonu geçmiş cihaz işaretlenmeli");
-            string hata = HataBekle(() => app.Kaydet("sertifika", new Kayit { ["durum"] = "onaylandi" }, sert.Id, null, S),
+            string hata = HataBekle(() => app.Kaydet("sertifika", new Kayit { ["durum"] = "onaylandi" }, sert.Id, null, Sessiz),
                 "Kalibrasyonu geçmiş cihazla yapılan ölçüm sertifikaya girmemeliydi");
             app.Dogrula(hata.Contains("kalibrasyon", StringComparison.Ordinal), "Hata mesajı kalibrasyonu belirtmeli: " + hata);
             // Cihazsız yeni ölçüm bir dakika ileri tarihle eklenir; sertifika bu kez onaylanır.
             app.Kaydet("olcum", new Kayit { ["parti_id"] = pid,
                 ["olcum_tarihi"] = Saat.Simdi.AddSeconds(60).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
-                ["okumalar"] = "A1: 80 82 79 85 81" }, null, null, S);
-            app.Kaydet("sertifika", new Kayit { ["durum"] = "onaylandi" }, sert.Id, null, S);
+                ["okumalar"] = "A1: 80 82 79 85 81" }, null, null, Sessiz);
+            app.Kaydet("sertifika", new Kayit { ["durum"] = "onaylandi" }, sert.Id, null, Sessiz);
             var s = app.Bul("sertifika", sert.Id);
             app.Dogrula(s.Metin("dogrulama_kodu").Length == 8 && s.Metin("dogrulama_kodu") == Kh.DogrulamaKodu(app, s),
                 "Onayda 8 karakterlik doğrulama kodu üretilmeli");
             // Kilitli ölçüm değiştirilemez.
             long ilk = Kh.OlcumIdleri((object?)s["olcum_listesi"])[0];
             app.Dogrula(app.Bul("olcum", ilk).Tam("kilitli") == 1, "Sertifikadaki ölçüm kilitlenmeli");
-            HataBekle(() => app.Kaydet("olcum", new Kayit { ["notlar"] = "değişiklik" }, ilk, null, S),
+            HataBekle(() => app.Kaydet("olcum", new Kayit { ["notlar"] = "değişiklik" }, ilk, null, Sessiz),
                 "Kilitli ölçüm değiştirilmemeliydi");
         });
 
@@ -176,12 +176,12 @@ public static class KhTestler
             {
                 ["asama"] = "kalite", ["kaynak"] = "atolye_kaynakli",
                 ["kabul_kalem_id"] = kalem.Id, ["hata_turu"] = "renk_farki", ["adet"] = 5, ["karar"] = "yeniden_islem",
-            }, null, null, S);
+            }, null, null, Sessiz);
             app.Kaydet("uygunsuzluk", new Kayit
             {
                 ["asama"] = "kalite", ["kaynak"] = "atolye_kaynakli",
                 ["kabul_kalem_id"] = kalem.Id, ["hata_turu"] = "carpilma", ["adet"] = 2, ["karar"] = "hurda",
-            }, null, null, S);
+            }, null, null, Sessiz);
             var k = app.Bul("kabul_kalem", kalem.Id);
             app.Dogrula(k.Tam("bekleyen_adet") == onceki.Tam("bekleyen_adet") + 5, "Yeniden işlem adedi bekleyene eklenmeli");
             app.Dogrula(k.Tam("hazir_adet") == onceki.Tam("hazir_adet") - 7, "Hazır adet yeniden işlem + hurda kadar azalmalı");
@@ -205,11 +205,11 @@ public static class KhTestler
                 "KDV %20 ile genel toplam hesaplanmalı");
             // Aynı sevk kalemi elle de ikinci faturaya eklenemez.
             HataBekle(() => app.Kaydet("fatura", new Kayit { ["cari_id"] = cari.Id, ["durum"] = "taslak" },
-                null, new[] { new Kayit { ["sevk_kalem_id"] = satir[0]["sevk_kalem_id"], ["aciklama"] = "Tekrar", ["miktar"] = 1, ["birim_fiyat"] = 10 } }, S),
+                null, new[] { new Kayit { ["sevk_kalem_id"] = satir[0]["sevk_kalem_id"], ["aciklama"] = "Tekrar", ["miktar"] = 1, ["birim_fiyat"] = 10 } }, Sessiz),
                 "Aynı sevk kalemi ikinci faturaya eklenmemeliydi");
             // Fatura kesilir; kısmi tahsilat kalanı düşürür.
-            app.Kaydet("fatura", new Kayit { ["durum"] = "kesildi", ["fatura_no"] = "TST2026000000001" }, fid.Value, null, S);
-            app.Kaydet("tahsilat", new Kayit { ["cari_id"] = cari.Id, ["fatura_id"] = fid.Value, ["tutar"] = 1000, ["yontem"] = "nakit" }, null, null, S);
+            app.Kaydet("fatura", new Kayit { ["durum"] = "kesildi", ["fatura_no"] = "TST2026000000001" }, fid.Value, null, Sessiz);
+            app.Kaydet("tahsilat", new Kayit { ["cari_id"] = cari.Id, ["fatura_id"] = fid.Value, ["tutar"] = 1000, ["yontem"] = "nakit" }, null, null, Sessiz);
             f = app.Bul("fatura", fid.Value);
             app.Dogrula(f.Metin("durum") == "kismi_tahsil" && Yakin(f.Ondalik("kalan"), f.Ondalik("genel_toplam") - 1000m, 0.01m),
                 "Kısmi tahsilat faturayı \"kısmen tahsil\" yapmalı ve kalanı düşürmeli");
@@ -227,21 +227,21 @@ public static class KhTestler
             // Asit konsantrasyonu alt limitin altında (9,5 < 12): limit dışı; takviye yapıldı.
             long aid = app.Kaydet("banyo_analiz", new Kayit { ["ekipman_id"] = banyo.Id, ["banyo"] = "asitleme",
                 ["parametre"] = "konsantrasyon", ["deger"] = 9.5m, ["alt_limit"] = 12, ["ust_limit"] = 16,
-                ["islem"] = "takviye", ["takviye_malzeme_id"] = tak.Id, ["takviye_miktar"] = 200 }, null, null, S);
+                ["islem"] = "takviye", ["takviye_malzeme_id"] = tak.Id, ["takviye_miktar"] = 200 }, null, null, Sessiz);
             var an = app.Bul("banyo_analiz", aid);
             app.Dogrula(an.Tam("limit_disi") == 1, "Alt limitin altındaki değer limit dışı işaretlenmeli");
             app.Dogrula(Yakin(app.Bul("malzeme", tak.Id).Ondalik("stok_miktar"), stok0 - 200, 0.01m), "Takviye kimyasalı stoktan düşmeli");
             // Takviye miktarı düzeltilince stok hareketi de güncellenmeli (yeni kayıt açılmamalı).
-            app.Kaydet("banyo_analiz", new Kayit { ["takviye_miktar"] = 150 }, aid, null, S);
+            app.Kaydet("banyo_analiz", new Kayit { ["takviye_miktar"] = 150 }, aid, null, Sessiz);
             app.Dogrula(Yakin(app.Bul("malzeme", tak.Id).Ondalik("stok_miktar"), stok0 - 150, 0.01m),
                 "Takviye düzeltilince stok hareketi güncellenmeli (yeni kayıt açılmamalı)");
             // Banyo değişimi: atık kodu ve miktar zorunlu; kayıt tehlikeli atık defterine düşer.
             HataBekle(() => app.Kaydet("banyo_analiz", new Kayit { ["ekipman_id"] = banyo.Id, ["banyo"] = "asitleme",
-                ["parametre"] = "demir", ["deger"] = 170, ["islem"] = "banyo_degisimi" }, null, null, S),
+                ["parametre"] = "demir", ["deger"] = 170, ["islem"] = "banyo_degisimi" }, null, null, Sessiz),
                 "Atık kodu ve miktarı girilmeden banyo değişimi kaydedilmemeliydi");
             long did = app.Kaydet("banyo_analiz", new Kayit { ["ekipman_id"] = banyo.Id, ["banyo"] = "asitleme",
                 ["parametre"] = "demir", ["deger"] = 170, ["ust_limit"] = 150, ["islem"] = "banyo_degisimi",
-                ["atik_kodu"] = "k110105", ["atik_miktar_kg"] = 1500 }, null, null, S);
+                ["atik_kodu"] = "k110105", ["atik_miktar_kg"] = 1500 }, null, null, Sessiz);
             var degisim = app.Bul("banyo_analiz", did);
             var atik = degisim.Bos("atik_id") ? null : app.Bul("atik", degisim.Tam("atik_id"));
             app.Dogrula(atik is not null && atik.Metin("durum") == "depoda" && atik.Tam("tehlikeli") == 1
@@ -269,7 +269,7 @@ public static class KhTestler
             // Tehlikeli atık: yıldızlı kod tehlikeli, beyan yılı binlik ayraçsız yazılır, depolama süresi hesaplanır.
             var atikci = Bul(app, "cari", new Kosul { ["kisa_ad"] = "Nilüfer Atık" });
             long aid = app.Kaydet("atik", new Kayit { ["atik_kodu"] = "k110504", ["miktar_kg"] = 90,
-                ["olusma_tarihi"] = Tr.Bugun(), ["depo_giris_tarihi"] = Tr.Bugun(), ["durum"] = "depoda" }, null, null, S);
+                ["olusma_tarihi"] = Tr.Bugun(), ["depo_giris_tarihi"] = Tr.Bugun(), ["durum"] = "depoda" }, null, null, Sessiz);
             var a = app.Bul("atik", aid);
             app.Dogrula(a.Tam("tehlikeli") == 1 && a.Metin("beyan_yili") == Saat.Bugun.Year.ToString(CultureInfo.InvariantCulture)
                         && app.Goster("atik", "beyan_yili", a["beyan_yili"]) == Saat.Bugun.Year.ToString(CultureInfo.InvariantCulture),
@@ -277,11 +277,11 @@ public static class KhTestler
             app.Dogrula(a.Metin("son_depolama_tarihi") == Tr.TarihEkle(Tr.Bugun(), 180, "day"),
                 "Son depolama tarihi azami süreyle (180 gün) hesaplanmalı");
             // Eksiksiz teslim belgesi olmadan (MoTAT no yok) teslim edilemez.
-            string msg = HataBekle(() => app.Kaydet("atik", new Kayit { ["durum"] = "teslim_edildi", ["alici_cari_id"] = atikci.Id, ["cikis_tarihi"] = Tr.Bugun() }, aid, null, S),
+            string msg = HataBekle(() => app.Kaydet("atik", new Kayit { ["durum"] = "teslim_edildi", ["alici_cari_id"] = atikci.Id, ["cikis_tarihi"] = Tr.Bugun() }, aid, null, Sessiz),
                 "MoTAT belge no olmadan tehlikeli atık teslim edilmemeliydi");
             app.Dogrula(msg.Contains("MoTAT", StringComparison.Ordinal), "Hata eksik MoTAT belge no'yu belirtmeli: " + msg);
             app.Kaydet("atik", new Kayit { ["durum"] = "teslim_edildi", ["alici_cari_id"] = atikci.Id,
-                ["cikis_tarihi"] = Tr.Bugun(), ["motat_belge_no"] = "MT-TEST-1" }, aid, null, S);
+                ["cikis_tarihi"] = Tr.Bugun(), ["motat_belge_no"] = "MT-TEST-1" }, aid, null, Sessiz);
             app.Dogrula(app.Bul("atik", aid).Metin("durum") == "teslim_edildi", "Eksiksiz teslim kaydedilmeli");
         });
     }

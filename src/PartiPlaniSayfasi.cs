@@ -17,17 +17,17 @@ public static class PartiPlaniSayfasi
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        var acu = 100;
-        var acv = 70;
-        var hats = Kh.Hatlar(app);
+        var dolulukUst = 100;
+        var dolulukAlt = 70;
+        var hatlar = Kh.Hatlar(app);
         var hatId = Cevir.SayisalMi(Kh.Metin(b.Al("hat"))) ? Cevir.Tam(Kh.Metin(b.Al("hat"))) : 0L;
         if (Kh.Metin(b.Al("v")) == "ekipman" && b.Id is { } qid)
         {
             hatId = qid;
         }
-        if (hatId == 0 || hats.All(h => h.Item1 != hatId))
+        if (hatId == 0 || hatlar.All(h => h.Id != hatId))
         {
-            hatId = Kh.VarsayilanHat(app, hats);
+            hatId = Kh.VarsayilanHat(app, hatlar);
         }
 
         var tarih = Alan.TarihCoz(Kh.Metin(b.Al("tarih"))) ?? Tr.Bugun();
@@ -47,7 +47,7 @@ public static class PartiPlaniSayfasi
         var yaz = app.Kimlik.Izin("parti", "yaz");
         var renkDk = app.SektorAyarTam("renk_degisim_dk", 20);
 
-        var hatSecim = Ui.Secim(null, hats.Select(h => new SecimOgesi(h.Item1.ToString(Inv), h.Item2)), hatId.ToString(Inv));
+        var hatSecim = Ui.Secim(null, hatlar.Select(h => new SecimOgesi(h.Id.ToString(Inv), h.Ad)), hatId.ToString(Inv));
         hatSecim.Width = 300;
         var gunGirdi = Ui.Tarih(null, Tr.TarihCoz(tarih));
         gunGirdi.Width = 150;
@@ -91,7 +91,7 @@ public static class PartiPlaniSayfasi
                 p.Tam("sira").ToString(Inv), no,
                 p.Metin("islem_turu") == "toz_boya" ? KhArayuz.RalRozet(p["ral_kodu"]) : Kh.Islem.GetValueOrDefault(p.Metin("islem_turu"), p.Metin("islem_turu")),
                 Tr.SayiBicim(p["toplam_adet"], 0), Tr.SayiBicim(p["toplam_m2"], 1), Tr.SayiBicim(p["toplam_kg"], 0),
-                doluluk is { } d ? Ui.Rozet("%" + Tr.SayiBicim(d, 0), d > acu ? "kirmizi" : d >= acv ? "yesil" : "sari") : "—",
+                doluluk is { } d ? Ui.Rozet("%" + Tr.SayiBicim(d, 0), d > dolulukUst ? "kirmizi" : d >= dolulukAlt ? "yesil" : "sari") : "—",
                 p.Tam("tahmini_sure_dk") == 0 ? "—" : (p.Tam("tahmini_sure_dk")) + " dk",
                 toz is { } t ? Ui.Rozet(Tr.SayiBicim(p["teorik_toz_kg"], 1) + " kg · " + (t ? "stok var" : "stok yetersiz"), t ? "yesil" : "kirmizi") : "—",
                 KhArayuz.PartiDurumRozeti(p["durum"]),
@@ -109,7 +109,7 @@ public static class PartiPlaniSayfasi
             Ui.Istatistik("Renk değişimi", gerekli.ToString(Inv), "damla", gerekli > onerilen ? "turuncu" : "yesil",
                 "Kayıp ~" + (gerekli * renkDk) + " dk")
         }, 3));
-        var parca = Ui.Yatay(6, yaz ? Ui.Buton("Renk sırala (açıktan koyuya)", "ikincil", "yenile",
+        var dugmeler = Ui.Yatay(6, yaz ? Ui.Buton("Renk sırala (açıktan koyuya)", "ikincil", "yenile",
             () => Sirala(app, PartileriTara(), renkDk, () => { KayitIslemleri.Duyur("parti", 0); KayitIslemleri.Duyur("kabul", 0); b.Yenile(); })) : null,
             Ui.Buton("Hat terminali", "hayalet", "pano", () => Gezgin.Sayfa("hat-terminali", new { hat = hatId })));
         var tablo = Ui.Tablo(new[]
@@ -122,7 +122,7 @@ public static class PartiPlaniSayfasi
             new TabloSutunu(string.Empty, genislik: "Auto")
         }, satirlar, onSatir: i => Gezgin.Ac("parti", partiler[i].Id),
             bos: "Bu gün ve hat için parti yok. Aşağıdan kalem seçerek ya da \"Otomatik grupla\" ile oluşturun.");
-        g.Children.Add(Ui.Kart(tablo, hat.Metin("ad") + " · " + Tr.TarihBicim(tarih), parca));
+        g.Children.Add(Ui.Kart(tablo, hat.Metin("ad") + " · " + Tr.TarihBicim(tarih), dugmeler));
 
         var bekleyenler = Kh.BekleyenKalemler(app, hat)
             .OrderBy(r => r.Metin("tur"), StringComparer.Ordinal).ThenBy(r => r.Metin("ral_anahtar"), StringComparer.Ordinal).ThenBy(r => r.Metin("termin_tarihi"), StringComparer.Ordinal).ToList();

@@ -56,12 +56,12 @@ public static class SertifikaDogrulaSayfasi
         var idler = new List<long>();
         foreach (var olcumId in Kh.OlcumIdleri(kayitS["olcum_listesi"]))
         {
-            if (app.Bul("olcum", olcumId) is not { } Ö) continue;
+            if (app.Bul("olcum", olcumId) is not { } olcum) continue;
             idler.Add(olcumId);
-            satirlar.Add(new object[] { Ö.Metin("olcum_no"),
-                Kh.OlcumTuru.GetValueOrDefault(Ö.Metin("olcum_turu"), Ö.Metin("olcum_turu")),
-                Kh.Standart.GetValueOrDefault(Ö.Metin("standart"), Ö.Metin("standart")),
-                Ö["ortalama"].SayiBicim(1), Ö["en_dusuk"].SayiBicim(1), Ui.SecimRozeti(app, "olcum", "sonuc", Ö["sonuc"]) });
+            satirlar.Add(new object[] { olcum.Metin("olcum_no"),
+                Kh.OlcumTuru.GetValueOrDefault(olcum.Metin("olcum_turu"), olcum.Metin("olcum_turu")),
+                Kh.Standart.GetValueOrDefault(olcum.Metin("standart"), olcum.Metin("standart")),
+                olcum["ortalama"].SayiBicim(1), olcum["en_dusuk"].SayiBicim(1), Ui.SecimRozeti(app, "olcum", "sonuc", olcum["sonuc"]) });
         }
         var kabul = app.Bul("kabul", kayitS.Tam("kabul_id"));
         var hesapDok = Ui.TanimListesi(("Sertifika no", kayitS.Metin("sertifika_no")),

@@ -125,7 +125,7 @@ public static class TeslimSayfasi
         KayitIslemleri.Dene(app, () =>
         {
             if (cari is null) throw new Hata("Müşteri seçilmedi.");
-            var hazir = Kh.TeslimBekleyenler(app, cariId).SelectMany(g => g.Item2).Where(r => r.Tam("hazir_adet") > 0).ToList();
+            var hazir = Kh.TeslimBekleyenler(app, cariId).SelectMany(g => g.Kalemler).Where(r => r.Tam("hazir_adet") > 0).ToList();
             if (hazir.Count == 0) throw new Hata("Bu müşterinin hazır işi yok.");
             var url = Kh.Whatsapp(Kh.CariTelefon(cari), Kh.HazirMesaj(app, cari, hazir));
             if (url is null) throw new Hata("Müşteri kartında WhatsApp / telefon numarası yok.");
