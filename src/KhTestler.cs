@@ -12,7 +12,7 @@ public static class KhTestler
     /// <summary>Testleri davranışa kaydeder; başarısız durumlar Dogrula üzerinden bildirilir.</summary>
     public static void Kaydet(Davranis d)
     {
-        // ---------- A. Birim dönüşümü, müşteriye özel fiyat, RAL grubu ----------
+        // ---------- Birim dönüşümü, müşteriye özel fiyat, RAL grubu ----------
         d.Test("Birim dönüşümü, müşteriye özel kademeli fiyat ve RAL grubu farkı", app =>
         {
             // 3 mm çelik levha: ağırlık/yüz alanı = 0,003 × 7850 = 23,55 kg/m² → 500 kg = 42,463 m².
@@ -42,7 +42,7 @@ public static class KhTestler
             app.Dogrula(Yakin(h.Tutar, Kh.Yuvarla(42.463m * 142.50m, 2), 0.02m), "Tutar m² × zamlı fiyat olmalı, bulunan: " + h.Tutar);
         });
 
-        // ---------- B. Partide tek işlem / tek RAL; galvaniz sınırı ----------
+        // ---------- Partide tek işlem / tek RAL; galvaniz sınırı ----------
         d.Test("Partide tek işlem ve tek RAL; kapalı hacimli parça galvanize alınmaz", app =>
         {
             var mobilya = Bul(app, "cari", new Kosul { ["kisa_ad"] = "Akın Mobilya" });
@@ -86,7 +86,7 @@ public static class KhTestler
                 "Toz boya kalemi galvaniz kazanına alınmamalıydı");
         });
 
-        // ---------- C. Kalite onayı olmadan sevk yok; ölçüm kilidi; ISO 1461 ----------
+        // ---------- Kalite onayı olmadan sevk yok; ölçüm kilidi; ISO 1461 ----------
         d.Test("Kalite onayı olmadan sevk yok; uygun ölçüm partiyi tamamlar, sevk kalemi kapatır", app =>
         {
             var gunes = Bul(app, "cari", new Kosul { ["kisa_ad"] = "Güneş Panel" });
@@ -134,7 +134,7 @@ public static class KhTestler
                 "Kabul ve kalem teslim edildi olmalı");
         });
 
-        // ---------- D. Kalibrasyon süresi ve ölçüm kilidi ----------
+        // ---------- Kalibrasyon süresi ve ölçüm kilidi ----------
         d.Test("Kalibrasyonu geçmiş cihaz ve uygun olmayan ölçüm sertifikayı engeller; onay ölçümleri kilitler", app =>
         {
             // ISO 1461 tablo değerleri.
@@ -166,7 +166,7 @@ public static class KhTestler
                 "Kilitli ölçüm değiştirilmemeliydi");
         });
 
-        // ---------- E. Uygunsuzluk ve yeniden işlem ----------
+        // ---------- Uygunsuzluk ve yeniden işlem ----------
         d.Test("Yeniden işlem kararı adedi plana geri düşürür; hurda fire sayılır", app =>
         {
             var kalem = Bul(app, "kabul_kalem", new Kosul { ["parca_tanimi"] = "Raf dikmesi 2 m", ["ral_kodu"] = "RAL 7035" });
@@ -190,7 +190,7 @@ public static class KhTestler
             app.Dogrula(k.Metin("kalem_durum") == "yeniden_islem", "Kalem \"yeniden işlem\" durumuna geçmeli");
         });
 
-        // ---------- F. Fatura taslağı ve tahsilat kalanı ----------
+        // ---------- Fatura taslağı ve tahsilat kalanı ----------
         d.Test("Sevkten fatura taslağı; aynı sevk kalemi iki faturaya girmez, tahsilat kalanı düşürür", app =>
         {
             var cari = Bul(app, "cari", new Kosul { ["kisa_ad"] = "Marmara Tarım" });
@@ -218,7 +218,7 @@ public static class KhTestler
             app.Dogrula(app.Bul("sevk", sid).Metin("durum") == "faturalandi", "Faturası kesilen sevk \"faturalandı\" olmalı");
         });
 
-        // ---------- G. Banyo analizi, takviye, banyo değişimi ----------
+        // ---------- Banyo analizi, takviye, banyo değişimi ----------
         d.Test("Banyo analizinde limit dışı değer işaretlenir; takviye stoktan düşer, banyo değişimi atık kaydı açar", app =>
         {
             var banyo = Bul(app, "ekipman", new Kosul { ["ad"] = "Asitleme banyosu 1 (HCl)" });
@@ -254,7 +254,7 @@ public static class KhTestler
                 "Analiz silinince takviye stoğa geri dönmeli");
         });
 
-        // ---------- H. Barkod etiketi, tehlikeli atık sınırları ----------
+        // ---------- Barkod etiketi, tehlikeli atık sınırları ----------
         d.Test("Code 128 barkod etiketi sağlama karakteri doğru; tehlikeli atık teslimde MoTAT zorunlu", app =>
         {
             // "A" Code B'de 33; sağlama (104 + 33) mod 103 = 34 → desen 131123.
